@@ -1,0 +1,29 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace b;
+
+[Serializable]
+internal class ModuleLoadException : Exception
+{
+	public const string Nested = "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n";
+
+	/// <summary>
+	/// The serialization constructor lets the exception be rebuilt when it crosses an app domain or
+	/// is deserialized.
+	/// </summary>
+	protected ModuleLoadException(SerializationInfo info, StreamingContext context)
+		: base(info, context)
+	{
+	}
+
+	public ModuleLoadException(string message, Exception innerException)
+		: base(message, innerException)
+	{
+	}
+
+	public ModuleLoadException(string message)
+		: base(message)
+	{
+	}
+}
