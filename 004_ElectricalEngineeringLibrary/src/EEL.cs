@@ -1,7 +1,7 @@
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
-using SMath.Control;
+using SMath.Controls;
 using ElectricalEngineeringLibrary.Primitives;
 using System;
 using System.Drawing;

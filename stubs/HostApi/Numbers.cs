@@ -1,0 +1,151 @@
+// Stand-in for the host program's API (not the host itself): the number objects of its plain engine.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Collections.Generic;
+using SMath.Math;
+using Complex = System.Numerics.Complex;
+
+namespace SMath.Math.Numeric
+{
+    /// <summary>What a TNumber holds: a real, complex, text or matrix value.</summary>
+    public abstract class BaseNumber
+    {
+        public abstract double ToDouble();
+        public abstract Term[] ToTerms();
+        internal virtual Complex ToComplex() => ToDouble();
+    }
+
+    public class TDouble : BaseNumber
+    {
+        public double D;
+        /// <summary>The text of a "string" value, quotes included; null for a number.</summary>
+        public string Text;
+
+        public TDouble(double d) { D = d; }
+        public TDouble(string text) { Text = text.StartsWith("\"") ? text : "\"" + text + "\""; }
+        public bool isText => Text != null;
+
+        public override double ToDouble() => isText ? throw new MathException("Text is not a number.") : D;
+        public override Term[] ToTerms()
+        {
+            if (isText) return new[] { new Term(Text, TermType.Number, 0) };
+            var t = new Term(System.Math.Abs(D).ToString("R", CultureInfo.InvariantCulture), TermType.Number, 0);
+            return D < 0 ? new[] { t, new Term("-", TermType.Operator, 1) } : new[] { t };
+        }
+        public override string ToString() => isText ? Text : Format(D);
+
+        internal static string Format(double d) => System.Math.Round(d, 12).ToString("G10", CultureInfo.InvariantCulture);
+    }
+
+    public class TInfinity : TDouble
+    {
+        public TInfinity(double d) : base(d) { }
+        public static explicit operator TInfinity(double d) => new TInfinity(d);
+    }
+
+    public class TComplex : BaseNumber
+    {
+        public double Re, Im;
+        public TComplex(double re, double im) { Re = re; Im = im; }
+        internal override Complex ToComplex() => new Complex(Re, Im);
+        public override double ToDouble() => Re;
+        public override Term[] ToTerms()
+        {
+            var im = new Term(System.Math.Abs(Im).ToString("R", CultureInfo.InvariantCulture) + "i", TermType.Number, 0);
+            return new TDouble(Re).ToTerms().Concat(new[] { im, new Term(Im < 0 ? "-" : "+", TermType.Operator, 2) }).ToArray();
+        }
+        public override string ToString()
+        {
+            string im = TDouble.Format(System.Math.Abs(Im)) + "i";
+            if (Re == 0) return (Im < 0 ? "-" : "") + im;
+            return TDouble.Format(Re) + (Im < 0 ? "-" : "+") + im;
+        }
+    }
+
+    public class TMatrix : BaseNumber
+    {
+        public TNumber[,] unit;
+        public TMatrix(TNumber[,] unit) { this.unit = unit; }
+        public int Rows => unit.GetLength(0);
+        public int Cols => unit.GetLength(1);
+
+        public override double ToDouble() => throw new MathException("Matrix is not a number.");
+        public override Term[] ToTerms()
+        {
+            var list = new List<Term>();
+            for (int i = 0; i < Rows; i++)
+                for (int j = 0; j < Cols; j++) list.AddRange(unit[i, j].obj.ToTerms());
+            list.Add(new Term(Rows.ToString(), TermType.Number, 0));
+            list.Add(new Term(Cols.ToString(), TermType.Number, 0));
+            list.Add(new Term(Functions.Mat, TermType.Function, Rows * Cols + 2));
+            return list.ToArray();
+        }
+        public override string ToString()
+            => "[" + string.Join("; ", Enumerable.Range(0, Rows).Select(i => string.Join(" ", Enumerable.Range(0, Cols).Select(j => unit[i, j].ToString())))) + "]";
+
+        public static explicit operator TMatrix(TNumber n) => n.obj as TMatrix ?? throw new MathException("Argument must be a matrix.");
+    }
+
+    /// <summary>A value of the engine.</summary>
+    public class TNumber
+    {
+        public BaseNumber obj;
+
+        public TNumber(BaseNumber obj) { this.obj = obj; }
+        public TNumber(double d) : this(new TDouble(d)) { }
+
+        public Term[] ToTerms() => obj.ToTerms();
+        public override string ToString() => obj.ToString();
+
+        public static implicit operator TNumber(double d) => new TNumber(d);
+        public static implicit operator TNumber(BaseNumber b) => new TNumber(b);
+
+        public static TNumber operator +(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x + y);
+        public static TNumber operator -(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x - y);
+        public static TNumber operator -(TNumber a) => Elementwise(a, new TNumber(0), (x, y) => -x);
+        public static TNumber operator /(TNumber a, TNumber b)
+            => b.obj is TMatrix ? throw new MathException("Division by a matrix.") : Elementwise(a, b, (x, y) => x / y);
+        public static TNumber operator *(TNumber a, TNumber b)
+        {
+            if (a.obj is TMatrix m && b.obj is TMatrix n)
+            {
+                if (m.Cols != n.Rows) throw new MathException("Matrix sizes do not agree.");
+                var r = new TNumber[m.Rows, n.Cols];
+                for (int i = 0; i < m.Rows; i++)
+                    for (int j = 0; j < n.Cols; j++)
+                    {
+                        TNumber s = 0;
+                        for (int k = 0; k < m.Cols; k++) s += m.unit[i, k] * n.unit[k, j];
+                        r[i, j] = s;
+                    }
+                return new TMatrix(r);
+            }
+            return Elementwise(a, b, (x, y) => x * y);
+        }
+        public static TNumber operator ^(TNumber a, TNumber b)
+            => a.obj is TMatrix || b.obj is TMatrix ? throw new MathException("Power of a matrix.")
+             : Elementwise(a, b, (x, y) => y.Imaginary == 0 && x.Imaginary == 0 && (x.Real >= 0 || y.Real == System.Math.Round(y.Real)) ? System.Math.Pow(x.Real, y.Real) : Complex.Pow(x, y));
+
+        /// <summary>Applies a scalar operation, element by element where a side is a matrix.</summary>
+        internal static TNumber Elementwise(TNumber a, TNumber b, Func<Complex, Complex, Complex> f)
+        {
+            if (a.obj is TMatrix m || b.obj is TMatrix)
+            {
+                var x = a.obj as TMatrix;
+                var y = b.obj as TMatrix;
+                var shape = x ?? y;
+                if (x != null && y != null && (x.Rows != y.Rows || x.Cols != y.Cols)) throw new MathException("Matrix sizes do not agree.");
+                var r = new TNumber[shape.Rows, shape.Cols];
+                for (int i = 0; i < shape.Rows; i++)
+                    for (int j = 0; j < shape.Cols; j++)
+                        r[i, j] = Elementwise(x != null ? x.unit[i, j] : a, y != null ? y.unit[i, j] : b, f);
+                return new TMatrix(r);
+            }
+            if (a.obj is TDouble s && s.isText || b.obj is TDouble t && t.isText) throw new MathException("Text is not a number.");
+            return FromComplex(f(a.obj.ToComplex(), b.obj.ToComplex()));
+        }
+
+        internal static TNumber FromComplex(Complex c) => c.Imaginary == 0 ? new TNumber(c.Real) : new TNumber(new TComplex(c.Real, c.Imaginary));
+    }
+}
