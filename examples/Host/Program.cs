@@ -23,7 +23,7 @@ namespace Host
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: Host.exe SCRIPT (- for standard input)"); return 2; }
-            foreach (IPlugin plugin in new IPlugin[] { new ElectricalEngineeringLibrary.EEL() })
+            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new ElectricalEngineeringLibrary.EEL() })
             {
                 plugin.Initialize();
                 PluginsManager.Plugins.Add(plugin);

@@ -38,12 +38,6 @@ namespace SMath.Math.Numeric
         internal static string Format(double d) => System.Math.Round(d, 12).ToString("G10", CultureInfo.InvariantCulture);
     }
 
-    public class TInfinity : TDouble
-    {
-        public TInfinity(double d) : base(d) { }
-        public static explicit operator TInfinity(double d) => new TInfinity(d);
-    }
-
     public class TComplex : BaseNumber
     {
         public double Re, Im;
@@ -84,7 +78,7 @@ namespace SMath.Math.Numeric
         public override string ToString()
             => "[" + string.Join("; ", Enumerable.Range(0, Rows).Select(i => string.Join(" ", Enumerable.Range(0, Cols).Select(j => unit[i, j].ToString())))) + "]";
 
-        public static explicit operator TMatrix(TNumber n) => n.obj as TMatrix ?? throw new MathException("Argument must be a matrix.");
+        public static explicit operator TMatrix(TNumber n) => n.obj as TMatrix ?? throw new InvalidCastException("Argument must be a matrix.");
     }
 
     /// <summary>A value of the engine.</summary>
@@ -147,5 +141,17 @@ namespace SMath.Math.Numeric
         }
 
         internal static TNumber FromComplex(Complex c) => c.Imaginary == 0 ? new TNumber(c.Real) : new TNumber(new TComplex(c.Real, c.Imaginary));
+    }
+}
+
+namespace SMath.Math.Function
+{
+    using SMath.Math.Numeric;
+
+    /// <summary>A real value that may be infinite.</summary>
+    public class TInfinity : TDouble
+    {
+        public TInfinity(double d) : base(d) { }
+        public static explicit operator TInfinity(double d) => new TInfinity(d);
     }
 }

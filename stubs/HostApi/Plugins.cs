@@ -45,7 +45,7 @@ namespace SMath.Manager
     }
 
     public enum FunctionSections { None, Unknown, MatrixAndVector, Functions }
-    public enum ArgumentSections { Any, Matrix, Numeric, VariableBindings, Creator, Text }
+    public enum ArgumentSections { Any, Matrix, ColumnVector, Numeric, VariableBindings, Creator, Text }
 
     public class ArgumentInfo
     {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DotNumericsPlugin.Resources;
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Function;
