@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
-using SMath.Control;
+using SMath.Controls;
 using SMath.Manager;
 using SMath.Math;
 
@@ -66,7 +66,7 @@ namespace CheckBoxPlugin
 			base.OnCommandSend(value);
 		}
 
-		public override SMath.Control.RegionBase Clone()
+		public override SMath.Controls.RegionBase Clone()
 		{
 			return new CheckBoxCanvas(this);
 		}

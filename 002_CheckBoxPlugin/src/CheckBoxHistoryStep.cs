@@ -1,5 +1,5 @@
 using System;
-using SMath.Control;
+using SMath.Controls;
 
 namespace CheckBoxPlugin
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Xml;
-using SMath.Control;
+using SMath.Controls;
 using SMath.Manager;
 using SMath.Math;
 

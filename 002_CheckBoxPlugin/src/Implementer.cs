@@ -1,5 +1,5 @@
 using System;
-using SMath.Control;
+using SMath.Controls;
 using SMath.Manager;
 
 namespace CheckBoxPlugin
@@ -23,6 +23,8 @@ namespace CheckBoxPlugin
 				return "checkbox";
 			}
 		}
+
+		Type IPluginCustomRegion.RegionType => typeof(CheckBoxRegion);
 
 		RegionBase IPluginCustomRegion.CreateNew(SessionProfile sessionProfile)
 		{

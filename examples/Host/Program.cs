@@ -1,8 +1,13 @@
 // The example that does the host program's part: it loads the plug-ins and runs a worksheet script (shared/HOST.md).
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using SMath.Controls;
 using SMath.Manager;
 using SMath.Math;
 
@@ -10,31 +15,28 @@ namespace Host
 {
     public static class Program
     {
-        /// <summary>A math region: a definition, or an evaluation whose value is printed.</summary>
-        class MathLine
-        {
-            public Term[] Terms;
-            public string Result;
-            public bool IsEvaluation => Terms.Last().Text == "=" && Terms.Last().ArgsCount == 1;
-        }
-
-        static readonly List<MathLine> worksheet = new List<MathLine>();
+        static readonly Worksheet sheet = new Worksheet();
+        static readonly Dictionary<RegionBase, List<HistoryStepBase>> history = new Dictionary<RegionBase, List<HistoryStepBase>>();
+        static readonly Dictionary<RegionBase, string> shown = new Dictionary<RegionBase, string>();
+        static RegionBase current;
+        static bool applying;
 
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: Host.exe SCRIPT (- for standard input)"); return 2; }
-            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new ElectricalEngineeringLibrary.EEL() })
+            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL() })
             {
                 plugin.Initialize();
                 PluginsManager.Plugins.Add(plugin);
             }
+            sheet.EvaluationRequested += Evaluate;
             var lines = args[0] == "-" ? Console.In.ReadToEnd().Split('\n') : File.ReadAllLines(args[0]);
             foreach (var raw in lines)
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 try { Run(line); }
-                catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
+                catch (Exception ex) { Console.WriteLine("error: " + ex.Message + (Environment.GetEnvironmentVariable("HOST_TRACE") != null ? ex.ToString() : "")); }
             }
             foreach (var plugin in PluginsManager.Plugins) plugin.Dispose();
             return 0;
@@ -42,34 +44,172 @@ namespace Host
 
         static void Run(string line)
         {
-            if (line == "functions")
+            var words = line.Split(' ');
+            string rest = line.Substring(words[0].Length).Trim();
+            switch (words[0])
             {
-                foreach (var plugin in PluginsManager.Plugins.OfType<IPluginHandleEvaluation>())
-                    foreach (var info in plugin.GetTermsHandled(SessionsManager.Current))
-                        Console.WriteLine($"{info.Text}({(info.ArgsCount == 0 ? "n" : info.ArgsCount.ToString())}): {info.Description}");
-                return;
+                case "functions":
+                    foreach (var plugin in PluginsManager.Plugins.OfType<IPluginHandleEvaluation>())
+                        foreach (var info in plugin.GetTermsHandled(SessionsManager.Current))
+                            Console.WriteLine($"{info.Text}({(info.ArgsCount == 0 ? "n" : info.ArgsCount.ToString())}): {info.Description}");
+                    return;
+                case "insert":
+                    var button = PluginsManager.Plugins.OfType<IPluginCustomRegion>().SelectMany(p => p.GetMenuItems(SessionsManager.Current))
+                        .FirstOrDefault(b => b.Text == words[1]) ?? throw new Exception("no insert menu button " + words[1]);
+                    var menuArgs = new MenuButtonArgs { SessionProfile = SessionsManager.Current, MenuButton = button };
+                    button.Action(menuArgs);
+                    if (words.Length > 2) ((RegionEvaluable)menuArgs.CurrentRegion).Terms = TermsConverter.ToTerms(words[2]);
+                    Add(menuArgs.CurrentRegion);
+                    current = menuArgs.CurrentRegion;
+                    break;
+                case "key":
+                    current.OnCommandSend(rest == "space" ? " " : rest);
+                    break;
+                case "click":
+                    var e = new MouseEventArgs(MouseButtons.Left, 1, int.Parse(words[1]), int.Parse(words[2]), 0);
+                    current.OnMouseDown(e);
+                    current.OnMouseUp(e);
+                    break;
+                case "undo":
+                    var steps = history[current];
+                    if (steps.Count < 2) throw new Exception("nothing to undo");
+                    steps.RemoveAt(steps.Count - 1);
+                    applying = true;
+                    try { steps.Last().Apply(current); }
+                    finally { applying = false; }
+                    break;
+                case "save":
+                    if (Path.GetExtension(rest) != ".sm") throw new Exception($"no plug-in saves {Path.GetExtension(rest)}");
+                    SaveWorksheet(rest);
+                    return;
+                case "open":
+                    if (Path.GetExtension(rest) != ".sm") throw new Exception($"no plug-in opens {Path.GetExtension(rest)}");
+                    OpenWorksheet(rest);
+                    break;
+                case "png":
+                    Png(rest);
+                    return;
+                case "viewer":
+                    Viewer(rest);
+                    return;
+                default:
+                    var region = new MathRegion(SessionsManager.Current) { Terms = TermsConverter.ToTerms(line) };
+                    Add(region);
+                    if (region.IsEvaluation && region.ErrorText == null) Console.WriteLine(region.ResultText);
+                    return;
             }
-            var region = new MathLine { Terms = TermsConverter.ToTerms(line) };
-            worksheet.Add(region);
             Evaluate();
-            if (region.IsEvaluation) Console.WriteLine(region.Result);
         }
 
-        /// <summary>Evaluates the worksheet in order into a fresh store.</summary>
+        /// <summary>Adds a region below the others with its first history step.</summary>
+        static void Add(RegionBase region)
+        {
+            region.Parent = sheet;
+            region.Location = new Point(10, sheet.Regions.Count == 0 ? 10 : sheet.Regions.Max(r => r.Location.Y + r.Size.Height) + 10);
+            sheet.Regions.Add(region);
+            history[region] = new List<HistoryStepBase>();
+            region.Changed += Record;
+            Record(region);
+            Evaluate();
+        }
+
+        static void Record(RegionBase region)
+        {
+            var steps = history[region];
+            var step = region.GetHistoryStep();
+            if (!applying && (steps.Count == 0 || !steps.Last().Equals(step))) steps.Add(step);
+        }
+
+        /// <summary>Evaluates the worksheet into a fresh store and prints each error that changed.</summary>
         static void Evaluate()
         {
-            var store = new Store();
-            foreach (var region in worksheet)
+            sheet.Evaluate();
+            foreach (var region in sheet.Regions)
             {
-                var entry = Entry.Create(region.Terms);
-                try
+                shown.TryGetValue(region, out var before);
+                if (region.ErrorText != before && region.ErrorText != null) Console.WriteLine("error: " + region.ErrorText);
+                shown[region] = region.ErrorText;
+            }
+        }
+
+        static IPluginCustomRegion PluginOf(RegionBase region)
+            => PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.RegionType == region.GetType());
+
+        /// <summary>The host's own XML worksheet: math regions by their text, custom regions by their plug-in's tag and their ToXml.</summary>
+        static void SaveWorksheet(string path)
+        {
+            using (var writer = new XmlTextWriter(path, System.Text.Encoding.UTF8) { Formatting = Formatting.Indented })
+            {
+                writer.WriteStartElement("worksheet");
+                foreach (var region in sheet.Regions.OfType<RegionEvaluable>())
                 {
-                    if (region.IsEvaluation)
-                        region.Result = TermsConverter.ToString(entry.Items[0].ToTerms()) + " = " + Computation.NumericCalculation(entry.Items[0], store);
-                    else
-                        Computation.Preprocessing(entry, store);
+                    writer.WriteStartElement(region is MathRegion ? "math" : PluginOf(region).TagName);
+                    writer.WriteAttributeString("terms", TermsConverter.ToString(region.Terms));
+                    region.ToXml(writer, new FileParsingContext());
+                    writer.WriteEndElement();
                 }
-                catch (Exception ex) { region.Result = "error: " + ex.Message; }
+                writer.WriteEndElement();
+            }
+        }
+
+        static void OpenWorksheet(string path)
+        {
+            var document = new XmlDocument();
+            document.Load(path);
+            sheet.Regions.Clear();
+            foreach (XmlElement element in document.DocumentElement.ChildNodes.OfType<XmlElement>())
+            {
+                var region = element.Name == "math" ? new MathRegion(SessionsManager.Current)
+                    : (RegionEvaluable)PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.TagName == element.Name).CreateNew(SessionsManager.Current);
+                string terms = element.GetAttribute("terms");
+                region.Terms = terms.Length > 0 ? TermsConverter.ToTerms(terms) : new Term[0];
+                var reader = new XmlTextReader(new StringReader(element.OuterXml));
+                reader.MoveToContent();
+                region.FromXml(reader, new FileParsingContext());
+                Add(region);
+            }
+            current = sheet.Regions.FirstOrDefault();
+        }
+
+        /// <summary>Draws every region at its place into a PNG file.</summary>
+        static void Png(string path)
+        {
+            int height = sheet.Regions.Count == 0 ? 100 : sheet.Regions.Max(r => r.Location.Y + r.Size.Height) + 300;
+            using (var bitmap = new Bitmap(800, height))
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                foreach (var region in sheet.Regions)
+                {
+                    g.TranslateTransform(region.Location.X, region.Location.Y);
+                    region.OnPaint(new PaintEventArgs(g, new Rectangle(Point.Empty, region.Size)));
+                    g.ResetTransform();
+                }
+                bitmap.Save(path, ImageFormat.Png);
+            }
+        }
+
+        /// <summary>Shows each viewer-capable region's control in a window, saves a picture of it and closes it.</summary>
+        static void Viewer(string path)
+        {
+            using (var form = new Form { Width = 400, Height = 300, Text = "Viewer" })
+            {
+                var panels = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown };
+                form.Controls.Add(panels);
+                foreach (var region in sheet.Regions.OfType<IRegionForViewer>())
+                {
+                    var panel = new Panel { Width = 360, Height = 30 };
+                    bool showOrdinal = true;
+                    if (region.CreateControlContent(panel, ref showOrdinal)) panels.Controls.Add(panel);
+                }
+                form.Show();
+                for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                using (var bitmap = new Bitmap(form.ClientSize.Width, form.ClientSize.Height))
+                {
+                    using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, form.ClientSize);
+                    bitmap.Save(path, ImageFormat.Png);
+                }
+                form.Close();
             }
         }
     }

@@ -1,0 +1,203 @@
+// Stand-in for the host program's API (not the host itself): worksheet regions, history, menus and the worksheet.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using SMath.Manager;
+using SMath.Math;
+
+namespace SMath.Controls
+{
+    public enum ElementPosition { Left, Top, Right, Bottom }
+
+    public delegate void RegionChangedEventHandler(RegionBase sender);
+
+    public class FileParsingContext { }
+
+    /// <summary>A region of the worksheet: its place, its painting, mouse and keyboard, history and XML.</summary>
+    public abstract class RegionBase
+    {
+        public SessionProfile SessionProfile;
+        public Point Location;
+        public Size Size = new Size(100, 20);
+        public bool Focused;
+        public string ErrorText;
+        Worksheet parent;
+        internal RegionBase Holder;
+
+        protected RegionBase(SessionProfile sessionProfile) { SessionProfile = sessionProfile; }
+        protected RegionBase(RegionBase region) : this(region.SessionProfile) { Location = region.Location; Size = region.Size; }
+
+        /// <summary>The worksheet the region (or the region that holds it) stands in.</summary>
+        public Worksheet Parent { get => parent ?? Holder?.Parent; set => parent = value; }
+        public virtual Rectangle InnerBounds => new Rectangle(Point.Empty, Size);
+
+        public event RegionChangedEventHandler Changed;
+
+        public abstract RegionBase Clone();
+        public virtual void OnPaint(PaintEventArgs e) { }
+        public virtual void OnMouseDown(MouseEventArgs e) { }
+        public virtual void OnMouseUp(MouseEventArgs e) { }
+        public virtual void OnMouseMove(MouseEventArgs e) { }
+        public virtual void OnCommandSend(string value) { }
+        public virtual void Invalidate() { }
+
+        /// <summary>Asks the host to evaluate the worksheet again.</summary>
+        public virtual void RequestEvaluation(bool createHistoryStep) => Parent?.RequestEvaluation();
+        /// <summary>Tells whoever listens (the holding region, the host's history) that the region changed.</summary>
+        public virtual void CreateHistoryStep(string name) => Changed?.Invoke(this);
+        public virtual HistoryStepBase GetHistoryStep() => new HistoryStepBase(this);
+
+        public virtual void ToXml(XmlTextWriter writer, FileParsingContext parsingContext) { }
+        public virtual void FromXml(XmlTextReader reader, FileParsingContext parsingContext) { }
+    }
+
+    /// <summary>A region that takes part in the evaluation of the worksheet.</summary>
+    public abstract class RegionEvaluable : RegionBase
+    {
+        /// <summary>The region's expression, or the variable it defines.</summary>
+        public Term[] Terms = new Term[0];
+        public RegionDescription Description = new RegionDescription();
+        public ElementPosition DescriptionLocation = ElementPosition.Top;
+        public bool ShowDescription;
+        public string DescriptionText => Description.Text;
+
+        protected RegionEvaluable(SessionProfile sessionProfile) : base(sessionProfile) { }
+        protected RegionEvaluable(RegionEvaluable region) : base(region)
+        {
+            Terms = region.Terms;
+            DescriptionLocation = region.DescriptionLocation;
+        }
+
+        public void CreateDescription() => Description = new RegionDescription();
+        public virtual void OnEvaluation(Store store) { }
+    }
+
+    public class RegionDescription
+    {
+        public string Text = "";
+        string translation = "";
+        public void SetTranslationValue(string text) => translation = text;
+        public void SetCurrentValue() => Text = translation;
+    }
+
+    /// <summary>A region drawn by a canvas region it holds; painting, mouse and keys go to the canvas.</summary>
+    public abstract class RegionHolder<T> : RegionEvaluable where T : RegionBase
+    {
+        protected T canv;
+
+        protected RegionHolder(SessionProfile sessionProfile) : base(sessionProfile)
+        {
+            Hold((T)Activator.CreateInstance(typeof(T), sessionProfile));
+        }
+
+        protected RegionHolder(RegionHolder<T> region) : base(region)
+        {
+            Hold((T)region.canv.Clone());
+        }
+
+        void Hold(T canvas)
+        {
+            canv = canvas;
+            canv.Holder = this;
+            Size = canv.Size;
+        }
+
+        public override void OnPaint(PaintEventArgs e) => canv.OnPaint(e);
+        public override void OnMouseDown(MouseEventArgs e) => canv.OnMouseDown(e);
+        public override void OnMouseUp(MouseEventArgs e) => canv.OnMouseUp(e);
+        public override void OnMouseMove(MouseEventArgs e) => canv.OnMouseMove(e);
+        public override void OnCommandSend(string value) => canv.OnCommandSend(value);
+    }
+
+    public class HistoryStepBase
+    {
+        public RegionBase Region;
+        public HistoryStepBase(RegionBase region) { Region = region; }
+        public virtual void Apply(RegionBase region) => region.Invalidate();
+        public override bool Equals(object obj) => obj is HistoryStepBase step && step.Region == Region;
+        public override int GetHashCode() => Region.GetHashCode();
+    }
+
+    /// <summary>A region that shows a WinForms control of its own in the viewer.</summary>
+    public interface IRegionForViewer
+    {
+        void UpdateLayout();
+        void UpdateTranslation();
+        bool CreateControlContent(Control control, ref bool showOrdinal);
+    }
+
+    /// <summary>The regions in worksheet order; the host evaluates them in order into a fresh store.</summary>
+    public class Worksheet
+    {
+        public readonly List<RegionBase> Regions = new List<RegionBase>();
+        /// <summary>Raised when a region asks for evaluation; the host evaluates the worksheet.</summary>
+        public event Action EvaluationRequested;
+
+        public void RequestEvaluation() => EvaluationRequested?.Invoke();
+
+        /// <summary>Each region's OnEvaluation in turn, into a fresh store.</summary>
+        public void Evaluate()
+        {
+            var store = new Store();
+            foreach (var region in Regions.OfType<RegionEvaluable>())
+            {
+                region.ErrorText = null;
+                region.OnEvaluation(store);
+            }
+        }
+    }
+}
+
+namespace SMath.Manager
+{
+    using SMath.Controls;
+
+    /// <summary>A plug-in that adds a kind of region: its insert menu, context menu and XML tag.</summary>
+    public interface IPluginCustomRegion : IPlugin
+    {
+        string TagName { get; }
+        Type RegionType { get; }
+        RegionBase CreateNew(SessionProfile sessionProfile);
+        DragAndDropFileType[] DragAndDropFileTypes { get; }
+        string[] SupportedClipboardFormats { get; }
+        MenuButton[] GetContextMenuItems(MenuContext context);
+        MenuButton[] GetMenuItems(SessionProfile sessionProfile);
+    }
+
+    public class DragAndDropFileType { }
+
+    public enum MenuButtonBehavior { Default, Silent, KeepMenuAndNoScrapbook }
+
+    public class MenuButton
+    {
+        public string Text;
+        public string Name;
+        public bool Checked;
+        public string SaveFileFilter;
+        public MenuButtonBehavior Behavior;
+        public readonly Action<MenuButtonArgs> Action;
+        public readonly List<MenuButton> Children = new List<MenuButton>();
+
+        public MenuButton(string text) { Text = text; }
+        public MenuButton(string text, Action<MenuButtonArgs> action) : this(text) { Action = action; }
+        public void AppendChild(MenuButton child) => Children.Add(child);
+    }
+
+    public class MenuButtonArgs
+    {
+        public SessionProfile SessionProfile;
+        public RegionBase CurrentRegion;
+        public MenuButton MenuButton;
+        /// <summary>The file chosen in the save dialog of a button with a SaveFileFilter.</summary>
+        public string DialogPath;
+    }
+
+    public class MenuContext
+    {
+        public SessionProfile SessionProfile;
+        public RegionBase[] CurrentRegions;
+    }
+}
