@@ -43,13 +43,19 @@ namespace SMath.Controls
             catch (Exception ex) { ErrorText = ex.Message; }
         }
 
+        /// <summary>Draws the expression through the plain math painter, then " = VALUE" of an evaluation.</summary>
         public override void OnPaint(PaintEventArgs e)
         {
-            using (var font = new Font(FontFamily.GenericSansSerif, 10f))
-            {
-                Size = Size.Ceiling(e.Graphics.MeasureString(ResultText, font));
-                e.Graphics.DrawString(ResultText, font, ErrorText != null ? Brushes.Red : Brushes.Black, 0, 0);
-            }
+            var context = new PaintContext { Graphics = e.Graphics };
+            if (ErrorText != null) context.CurLineClr = Color.Red;
+            var painter = new MathPainter();
+            var box = painter.Layout(Evaluated, context);
+            painter.Paint(context, Point.Empty);
+            string value = IsEvaluation ? " = " + (ErrorText != null ? "?" : Result?.ToString()) : "";
+            var size = e.Graphics.MeasureString(value, context.NormalFont, PointF.Empty, MathPainter.Format);
+            using (var brush = new SolidBrush(context.CurLineClr))
+                e.Graphics.DrawString(value, context.NormalFont, brush, box.Size.Width, box.Center - context.NormalFont.Height / 2, MathPainter.Format);
+            Size = new Size(box.Size.Width + (int)size.Width + 1, box.Size.Height);
         }
     }
 }
