@@ -111,7 +111,9 @@ namespace PdfFileType
 				{					
 					// The bitmap is stretched to the full page with no margins, since the margins
 					// are already inside the rendered image.
-					graphics.DrawImage(XImage.FromGdiPlusImage(img), new RectangleF(0, 0, (float)(double)page.Width, (float)(double)page.Height));
+					MemoryStream png = new MemoryStream();
+					img.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+					graphics.DrawImage(XImage.FromStream(png), new XRect(0, 0, page.Width.Point, page.Height.Point));
 				}
 			}
 

@@ -114,6 +114,8 @@ namespace PdfFileType
 		{
 		}
 
+		public AssemblyInfo[] Dependences => new AssemblyInfo[0];
+
 		public FileType[] FileTypesHandled
 		{
 			get { return fileTypesHandled; }

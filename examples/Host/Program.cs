@@ -24,7 +24,7 @@ namespace Host
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: Host.exe SCRIPT (- for standard input)"); return 2; }
-            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL() })
+            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL(), new PdfFileType.SavePageToPdf() })
             {
                 plugin.Initialize();
                 PluginsManager.Plugins.Add(plugin);
@@ -79,12 +79,15 @@ namespace Host
                     finally { applying = false; }
                     break;
                 case "save":
-                    if (Path.GetExtension(rest) != ".sm") throw new Exception($"no plug-in saves {Path.GetExtension(rest)}");
-                    SaveWorksheet(rest);
+                    if (Path.GetExtension(rest) == ".sm") SaveWorksheet(rest);
+                    else
+                        using (var stream = File.Create(rest))
+                            FileTypePlugin<IPluginSaveFileTypes>(rest, FileBehavior.Export, "saves").SaveFileType(stream, new RegionsManager(sheet.Regions), FileContext(rest));
                     return;
                 case "open":
-                    if (Path.GetExtension(rest) != ".sm") throw new Exception($"no plug-in opens {Path.GetExtension(rest)}");
-                    OpenWorksheet(rest);
+                    if (Path.GetExtension(rest) == ".sm") OpenWorksheet(rest);
+                    else OpenFile(rest);
+                    current = sheet.Regions.FirstOrDefault();
                     break;
                 case "png":
                     Png(rest);
@@ -168,17 +171,43 @@ namespace Host
                 region.FromXml(reader, new FileParsingContext());
                 Add(region);
             }
-            current = sheet.Regions.FirstOrDefault();
         }
 
-        /// <summary>Draws every region at its place into a PNG file.</summary>
+        static T FileTypePlugin<T>(string path, FileBehavior behavior, string verb) where T : IPluginHandleFileTypes
+        {
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            return PluginsManager.Plugins.OfType<T>().FirstOrDefault(p => p.FileTypesHandled.Any(t => t.Extensions.Contains(extension) && (t.Behavior & behavior) != 0))
+                ?? throw new Exception($"no plug-in {verb} {extension}");
+        }
+
+        static FileContext FileContext(string path)
+            => new FileContext { FileName = path, PageModel = sheet.PageModel, PagesOptions = sheet.PagesOptions };
+
+        /// <summary>Opens a file through the plug-in that handles its extension: its regions replace the worksheet's.</summary>
+        static void OpenFile(string path)
+        {
+            var plugin = FileTypePlugin<IPluginOpenFileTypes>(path, FileBehavior.Import, "opens");
+            var lists = new List<RegionsList>();
+            var context = FileContext(path);
+            context.PagesOptions = new PagesOptions();
+            using (var stream = File.OpenRead(path))
+                if (!plugin.OpenFileType(stream, lists, context)) throw new Exception("the file was not opened");
+            sheet.Regions.Clear();
+            sheet.PagesOptions = context.PagesOptions;
+            foreach (var region in lists.SelectMany(l => l.Regions)) Add(region);
+        }
+
+        /// <summary>Draws the page backgrounds, then every region at its place, into a PNG file.</summary>
         static void Png(string path)
         {
-            int height = sheet.Regions.Count == 0 ? 100 : sheet.Regions.Max(r => r.Location.Y + r.Size.Height) + 300;
-            using (var bitmap = new Bitmap(800, height))
+            var page = sheet.PageModel.Size;
+            var backgrounds = sheet.PagesOptions.Backgrounds;
+            int height = Math.Max(sheet.Regions.Select(r => r.Location.Y + r.Size.Height + 300).DefaultIfEmpty(100).Max(), backgrounds.Keys.Select(k => (k + 1) * page.Height).DefaultIfEmpty(0).Max());
+            using (var bitmap = new Bitmap(page.Width, height))
             using (var g = Graphics.FromImage(bitmap))
             {
                 g.Clear(Color.White);
+                foreach (var background in backgrounds) g.DrawImage(background.Value, new Rectangle(new Point(0, background.Key * page.Height), page));
                 foreach (var region in sheet.Regions)
                 {
                     g.TranslateTransform(region.Location.X, region.Location.Y);

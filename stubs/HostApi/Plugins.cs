@@ -88,6 +88,7 @@ namespace SMath.Manager
     public class SessionProfile
     {
         public Language CurrentLanguage = new Language("ENG");
+        public Specifics Specifics = new Specifics();
     }
 
     public static class SessionsManager

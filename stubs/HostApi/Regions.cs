@@ -133,6 +133,8 @@ namespace SMath.Controls
     public class Worksheet
     {
         public readonly List<RegionBase> Regions = new List<RegionBase>();
+        public PageModel PageModel = new PageModel();
+        public PagesOptions PagesOptions = new PagesOptions();
         /// <summary>Raised when a region asks for evaluation; the host evaluates the worksheet.</summary>
         public event Action EvaluationRequested;
 
