@@ -17,6 +17,8 @@ namespace MathcadEFIPlugin
     {
         #region IPluginHandleEvaluation Members
 
+        public AssemblyInfo[] Dependences => new AssemblyInfo[0];
+
         public TermInfo[] GetTermsHandled(SessionProfile sessionProfile)
         {
             return _functions.ToArray();

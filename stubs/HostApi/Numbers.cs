@@ -9,14 +9,14 @@ using Complex = System.Numerics.Complex;
 namespace SMath.Math.Numeric
 {
     /// <summary>What a TNumber holds: a real, complex, text or matrix value.</summary>
-    public abstract class BaseNumber
+    public abstract class BaseEntry
     {
         public abstract double ToDouble();
         public abstract Term[] ToTerms();
         internal virtual Complex ToComplex() => ToDouble();
     }
 
-    public class TDouble : BaseNumber
+    public class TDouble : BaseEntry
     {
         public double D;
         /// <summary>The text of a "string" value, quotes included; null for a number.</summary>
@@ -38,7 +38,7 @@ namespace SMath.Math.Numeric
         internal static string Format(double d) => System.Math.Round(d, 12).ToString("G10", CultureInfo.InvariantCulture);
     }
 
-    public class TComplex : BaseNumber
+    public class TComplex : BaseEntry
     {
         public double Re, Im;
         public TComplex(double re, double im) { Re = re; Im = im; }
@@ -57,7 +57,7 @@ namespace SMath.Math.Numeric
         }
     }
 
-    public class TMatrix : BaseNumber
+    public class TMatrix : BaseEntry
     {
         public TNumber[,] unit;
         public TMatrix(TNumber[,] unit) { this.unit = unit; }
@@ -84,16 +84,16 @@ namespace SMath.Math.Numeric
     /// <summary>A value of the engine.</summary>
     public class TNumber
     {
-        public BaseNumber obj;
+        public BaseEntry obj;
 
-        public TNumber(BaseNumber obj) { this.obj = obj; }
+        public TNumber(BaseEntry obj) { this.obj = obj; }
         public TNumber(double d) : this(new TDouble(d)) { }
 
         public Term[] ToTerms() => obj.ToTerms();
         public override string ToString() => obj.ToString();
 
         public static implicit operator TNumber(double d) => new TNumber(d);
-        public static implicit operator TNumber(BaseNumber b) => new TNumber(b);
+        public static implicit operator TNumber(BaseEntry b) => new TNumber(b);
 
         public static TNumber operator +(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x + y);
         public static TNumber operator -(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x - y);

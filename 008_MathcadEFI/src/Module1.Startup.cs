@@ -1,0 +1,108 @@
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// The module's start-up state and entry points that the C++ runtime supplies; nothing in this
+/// project calls them, so they are declared only, in the manner of the extern declarations
+/// beside them.
+/// </summary>
+internal partial class Module1
+{
+	internal static bool af;
+
+	internal static bool ag;
+
+	internal static bool ah;
+
+	internal static int ai;
+
+	internal static bool al;
+
+	internal static uint ap;
+
+	internal unsafe static delegate*<void>* aq;
+
+	internal unsafe static delegate*<void>* ar;
+
+	internal static uint __native_dllmain_reason = uint.MaxValue;
+
+	internal static __enative_startup_state __native_startup_state;
+
+	internal static extern bool be();
+
+	internal static extern bool bf();
+
+	internal static extern void bi();
+
+	internal unsafe static extern void bw(b.LanguageSupport* languageSupport);
+
+	internal static extern void ca();
+
+	internal static extern void cm(object value);
+
+	internal static extern object cn();
+
+	internal static extern void co();
+
+	internal static extern void _exit_callback();
+
+	internal static extern void _app_exit_callback();
+}
+
+internal enum __enative_startup_state
+{
+	__uninitialized,
+	__initializing,
+	__initialized
+}
+
+internal struct e
+{
+	private int message;
+}
+
+internal struct _GUID
+{
+	private uint Data1;
+
+	private ushort Data2;
+
+	private ushort Data3;
+
+	private unsafe fixed byte Data4[8];
+}
+
+internal struct _EXCEPTION_POINTERS
+{
+	private unsafe void* ExceptionRecord;
+
+	private unsafe void* ContextRecord;
+}
+
+/// <summary>
+/// The handle of a loaded library (the EFI header's HINSTANCE).
+/// </summary>
+public struct HINSTANCE__
+{
+	public int unused;
+}
+
+/// <summary>
+/// The EFI header's FUNCTIONINFO: a function that a user library registers.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct tagFUNCTIONINFO
+{
+	public unsafe sbyte* lpstrName;
+
+	public unsafe sbyte* lpstrParameters;
+
+	public unsafe sbyte* lpstrDescription;
+
+	public unsafe void* lpfnMyCFunction;
+
+	public int returnType;
+
+	public uint nArgs;
+
+	public unsafe fixed int argTypes[10];
+}
