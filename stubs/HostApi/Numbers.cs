@@ -1,4 +1,5 @@
 // Stand-in for the host program's API (not the host itself): the number objects of its plain engine.
+using SMath.Manager;
 using System;
 using System.Globalization;
 using System.Linq;

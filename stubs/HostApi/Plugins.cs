@@ -1,4 +1,5 @@
 // Stand-in for the host program's API (not the host itself): the plug-in interfaces and what they exchange.
+using SMath.Manager;
 using System;
 using System.Collections.Generic;
 using SMath.Controls;

@@ -3,27 +3,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using SMath.Manager;
 
 namespace SMath.Math
 {
-    public enum TermType { Undefined = 0, Number = 1, Operator = 2, Function = 3, Identifier = Undefined, Symbol = Operator, FUNCTION = Function }
-
-    /// <summary>One element of an expression in reverse Polish order.</summary>
-    public class Term
-    {
-        public string Text;
-        public TermType Type;
-        public int ArgsCount;
-
-        public Term(string text, TermType type, int argsCount) { Text = text; Type = type; ArgsCount = argsCount; }
-        public Term(string text) : this(text, TermType.Undefined, 0) { }
-
-        public override bool Equals(object obj) => obj is Term t && t.Text == Text && t.Type == Type && t.ArgsCount == ArgsCount;
-        public override int GetHashCode() => (Text ?? "").GetHashCode() ^ ArgsCount;
-        public override string ToString() => Text;
-        public Entry ToEntry() => Entry.Create(new[] { this });
-    }
-
     /// <summary>An expression as a tree: a term and its arguments.</summary>
     public class Entry
     {
@@ -113,14 +96,6 @@ namespace SMath.Math
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public static class Functions
-    {
-        public const string Mat = "mat";
-        public const string Sys = "sys";
-        public const string El = "el";
-        public const string Line = "line";
-    }
-
     public static class Operators
     {
         public const string Add = "+";
@@ -142,6 +117,37 @@ namespace SMath.Math
     public class MathException : Exception
     {
         public MathException(string message) : base(message) { }
+    }
+}
+
+namespace SMath.Manager
+{
+    using SMath.Math;
+
+    public enum TermType { Undefined = 0, Number = 1, Operator = 2, Function = 3, Identifier = Undefined, Symbol = Operator, FUNCTION = Function }
+
+    /// <summary>One element of an expression in reverse Polish order.</summary>
+    public class Term
+    {
+        public string Text;
+        public TermType Type;
+        public int ArgsCount;
+
+        public Term(string text, TermType type, int argsCount) { Text = text; Type = type; ArgsCount = argsCount; }
+        public Term(string text) : this(text, TermType.Undefined, 0) { }
+
+        public override bool Equals(object obj) => obj is Term t && t.Text == Text && t.Type == Type && t.ArgsCount == ArgsCount;
+        public override int GetHashCode() => (Text ?? "").GetHashCode() ^ ArgsCount;
+        public override string ToString() => Text;
+        public Entry ToEntry() => Entry.Create(new[] { this });
+    }
+
+    public static class Functions
+    {
+        public const string Mat = "mat";
+        public const string Sys = "sys";
+        public const string El = "el";
+        public const string Line = "line";
     }
 
     public static class GlobalParams

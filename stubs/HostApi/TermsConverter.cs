@@ -4,8 +4,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using SMath.Math;
 
-namespace SMath.Math
+namespace SMath.Manager
 {
     public static class TermsConverter
     {

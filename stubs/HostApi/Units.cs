@@ -1,4 +1,5 @@
 // Stand-in for the host program's API (not the host itself): units, carried as given and printed; nothing converts them.
+using SMath.Manager;
 using System.Linq;
 using SMath.Math;
 
