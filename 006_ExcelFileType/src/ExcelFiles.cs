@@ -22,6 +22,7 @@ namespace ExcelFileType
     public class ExcelFiles : IPlugin, IPluginHandleFileTypes, IPluginSaveFileTypes, IPluginOpenFileTypes
     {
         FileType[] fileTypesHandled;
+        public AssemblyInfo[] Dependences => new AssemblyInfo[0];
         bool moveEquationsToCollapsedArea = true;
         bool tryToDefineUnits = false;
         bool tryToDefineVariablesDescription = false;
@@ -178,7 +179,7 @@ namespace ExcelFileType
                         ICell cell = row.GetCell(c);
                         if (cell != null)
                         {
-                            if (cell.CellType == CellType.Unicode)
+                            if (cell.CellType == CellType.String)
                             {
                                 // Text directly to the right of a numeric or formula cell is taken
                                 // as that cell's units. "**" becomes "^" so that Excel-style
@@ -528,7 +529,7 @@ namespace ExcelFileType
                         region.TextColor = Color.FromArgb((byte)t[0], (byte)t[1], (byte)t[2]);
                     }
                 }
-                if (style.FillPattern != FillPatternType.NoFill)
+                if (style.FillPattern != FillPattern.NoFill)
                 {
                     byte[] t = style.FillForegroundXSSFColor.GetRgb();
                     region.BackColor = Color.FromArgb((byte)t[0], (byte)t[1], (byte)t[2]);
@@ -542,7 +543,7 @@ namespace ExcelFileType
 
                 if (hssfColor != null)
                 {
-                    short[] t = hssfColor.GetTriplet();
+                    byte[] t = hssfColor.GetTriplet();
 
                     region.TextColor = Color.FromArgb((byte)t[0], (byte)t[1], (byte)t[2]);
                 }
@@ -551,14 +552,14 @@ namespace ExcelFileType
                 if (region is IRegionFormatable)
                 {
                     ((IRegionFormatable)region).Italic = font.IsItalic;
-                    ((IRegionFormatable)region).Bold = font.Boldweight == NPOI.HSSF.UserModel.HSSFFont.BOLDWEIGHT_BOLD;
+                    ((IRegionFormatable)region).Bold = font.IsBold;
                     ((IRegionFormatable)region).Underline = font.Underline != 0;
                 }
 
-                if (style.FillPattern != FillPatternType.NoFill)
+                if (style.FillPattern != FillPattern.NoFill)
                 {
                     // The cast assumes that the HSSF fill colour resolves to a palette colour.
-                    short[] t = ((HSSFColor)style.FillForegroundColorColor).GetTriplet();
+                    byte[] t = ((HSSFColor)style.FillForegroundColorColor).GetTriplet();
                     region.BackColor = Color.FromArgb((byte)t[0], (byte)t[1], (byte)t[2]);
                 }
             }
@@ -706,7 +707,7 @@ namespace ExcelFileType
                         else
                         {
                             cell.SetCellValue(value.Replace(GlobalParams.DecimalSymbol, GlobalProfile.DecimalSymbolStandard));
-                            cell.SetCellType(CellType.Unicode);
+                            cell.SetCellType(CellType.String);
                             SetPropertiesToCell(cell, mr, true);
                         }
                     }
@@ -750,7 +751,7 @@ namespace ExcelFileType
                         }
                         // AnchorType 2 lets the picture move with its cells without resizing when
                         // rows or columns change.
-                        anchor.AnchorType = 2;
+                        anchor.AnchorType = AnchorType.MoveDontResize;
                         using (MemoryStream ms = new MemoryStream())
                         {
                             image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
@@ -783,7 +784,7 @@ namespace ExcelFileType
 
             ICellStyle style = wb.CreateCellStyle();
             style.SetFont(font);
-            style.FillPattern = FillPatternType.SolidForeground;
+            style.FillPattern = FillPattern.SolidForeground;
 
             style.BorderTop = style.BorderRight = style.BorderBottom = style.BorderLeft =
                 region.Border ? NPOI.SS.UserModel.BorderStyle.Thin : NPOI.SS.UserModel.BorderStyle.None;
@@ -803,7 +804,7 @@ namespace ExcelFileType
                 }
                 else
                 {
-                    style.FillPattern = FillPatternType.NoFill;
+                    style.FillPattern = FillPattern.NoFill;
                 }
 
                 if (isName)
@@ -812,7 +813,7 @@ namespace ExcelFileType
                     string newName = FormatMathExpression(wb, cell, font, out ranges);
 
                     NPOI.XSSF.UserModel.XSSFFont subscriptFont = (NPOI.XSSF.UserModel.XSSFFont)wb.CreateFont();
-                    subscriptFont.SetFontHeight(7);
+                    subscriptFont.FontHeightInPoints = 7;
                     NPOI.XSSF.UserModel.XSSFRichTextString s = new NPOI.XSSF.UserModel.XSSFRichTextString(newName);
                     s.ApplyFont(0, newName.Length, font);
                     foreach (KeyValuePair<int, int> range in ranges)
@@ -834,16 +835,16 @@ namespace ExcelFileType
                 {
                     col = palette.FindSimilarColor(region.TextColor.R, region.TextColor.G, region.TextColor.B);
                 }
-                ((NPOI.HSSF.UserModel.HSSFFont)font).Color = col.GetIndex();
+                ((NPOI.HSSF.UserModel.HSSFFont)font).Color = col.Indexed;
 
                 if (region.BackColor.R != 255 || region.BackColor.G != 255 || region.BackColor.B != 255)
                 {
                     col = palette.FindSimilarColor(region.BackColor.R, region.BackColor.G, region.BackColor.B);
-                    ((NPOI.HSSF.UserModel.HSSFCellStyle)style).FillForegroundColor = col.GetIndex();
+                    ((NPOI.HSSF.UserModel.HSSFCellStyle)style).FillForegroundColor = col.Indexed;
                 }
                 else
                 {
-                    style.FillPattern = FillPatternType.NoFill;
+                    style.FillPattern = FillPattern.NoFill;
                 }
 
                 if (isName)
@@ -871,8 +872,8 @@ namespace ExcelFileType
                 if (region is IRegionFormatable)
                 {
                     ((NPOI.HSSF.UserModel.HSSFFont)font).IsItalic = ((IRegionFormatable)region).Italic;
-                    ((NPOI.HSSF.UserModel.HSSFFont)font).Boldweight = ((IRegionFormatable)region).Bold ? NPOI.HSSF.UserModel.HSSFFont.BOLDWEIGHT_BOLD : NPOI.HSSF.UserModel.HSSFFont.BOLDWEIGHT_NORMAL;
-                    ((NPOI.HSSF.UserModel.HSSFFont)font).Underline = ((IRegionFormatable)region).Underline ? NPOI.HSSF.UserModel.HSSFFont.U_SINGLE : NPOI.HSSF.UserModel.HSSFFont.U_NONE;
+                    ((NPOI.HSSF.UserModel.HSSFFont)font).IsBold = ((IRegionFormatable)region).Bold;
+                    ((NPOI.HSSF.UserModel.HSSFFont)font).Underline = ((IRegionFormatable)region).Underline ? FontUnderlineType.Single : FontUnderlineType.None;
                 }
             }
 

@@ -24,7 +24,7 @@ namespace Host
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: Host.exe SCRIPT (- for standard input)"); return 2; }
-            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL(), new PdfFileType.SavePageToPdf(), new MathcadEFIPlugin.Plugin() })
+            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL(), new PdfFileType.SavePageToPdf(), new MathcadEFIPlugin.Plugin(), new ExcelFileType.ExcelFiles() })
             {
                 plugin.Initialize();
                 PluginsManager.Plugins.Add(plugin);

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using SMath.Manager;
 using SMath.Math.Numeric;
+using SMath.Math.Symbolic;
 
 namespace SMath.Math
 {
@@ -20,6 +21,7 @@ namespace SMath.Math
                 case TermType.Undefined:
                     if (e.Text == "π") return System.Math.PI;
                     var def = store.Find(e.Text, false);
+                    if (def == null && UnitsManager.IsUnit(e.Text)) return new TDouble(1) { Units = new MItem(new[] { e.ToTerm() }) };
                     if (def == null) throw new MathException(e.Text + " not defined.");
                     return NumericCalculation(def.Result, store);
                 case TermType.Operator:
@@ -158,6 +160,14 @@ namespace SMath.Manager
 
     public static class Expression
     {
+        /// <summary>Where the sequence of terms first stands in terms, or -1.</summary>
+        public static int IndexOf(Term[] terms, Term[] sequence)
+        {
+            for (int i = 0; i + sequence.Length <= terms.Length; i++)
+                if (terms.Skip(i).Take(sequence.Length).SequenceEqual(sequence)) return i;
+            return -1;
+        }
+
         /// <summary>The arguments (as terms) of the function or operator at index.</summary>
         public static Term[][] Split(Term[] terms, int index)
         {

@@ -48,10 +48,16 @@ namespace SMath.Manager
         public RegionsList(List<RegionBase> regions, RegionsListKind kind) { Regions = regions; Kind = kind; }
     }
 
+    /// <summary>The regions in worksheet order, to enumerate (MoveNext, Current) or to list.</summary>
     public class RegionsEnumerator : IEnumerable<RegionBase>
     {
-        readonly IEnumerable<RegionBase> regions;
-        public RegionsEnumerator(IEnumerable<RegionBase> regions) { this.regions = regions; }
+        readonly List<RegionBase> regions;
+        int index = -1;
+        public RegionsEnumerator(IEnumerable<RegionBase> regions) { this.regions = regions.ToList(); }
+        /// <summary>The stand-in's regions are all visible.</summary>
+        public bool FilterInvisible;
+        public RegionBase Current => regions[index];
+        public bool MoveNext() => ++index < regions.Count;
         public IEnumerator<RegionBase> GetEnumerator() => regions.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -83,7 +89,8 @@ namespace SMath.Manager
         public void SetBackground(Bitmap image, int page, BackgroundImageSize size, bool visible) => Backgrounds[page] = image;
     }
 
-    public class MetaData { }
+    /// <summary>The worksheet's information (title), by language.</summary>
+    public class MetaData : Dictionary<string, SMath.Manager.UI.WorksheetInfo> { }
     public class MetaContext { }
 
     /// <summary>What a file-type plug-in gets with the file.</summary>
@@ -154,11 +161,42 @@ namespace SMath.Manager
     public static class GlobalProfile
     {
         public static string SettingsDirectory = Path.Combine(Path.GetTempPath(), "worksheet-settings");
+        public static int CanvasGridSize = 9;
+        public static char DecimalSymbolStandard = '.';
+        public static char DecimalSymbolSystem = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+        public static int SnapToGrid(int value) => (value + CanvasGridSize - 1) / CanvasGridSize * CanvasGridSize;
+        public static int ScreenFactorAccept(int value) => value;
         public static readonly AssemblyInfo Info = new AssemblyInfo("Host stand-in", typeof(GlobalProfile).Assembly.GetName().Version, Guid.Empty);
     }
 
     public class Specifics
     {
         public Bitmap StreamToBitmap(Stream stream) => new Bitmap(stream);
+    }
+}
+
+namespace SMath.Manager.UI
+{
+    public class WorksheetInfo
+    {
+        public string Language;
+        public string Title;
+        public WorksheetInfo(string language) { Language = language; }
+    }
+}
+
+namespace SMath.Drawing
+{
+    /// <summary>A bitmap of the platform, unwrapped to System.Drawing's.</summary>
+    public interface IBitmap
+    {
+        T Unwrap<T>() where T : class;
+    }
+
+    class BitmapWrapper : IBitmap
+    {
+        readonly System.Drawing.Bitmap bitmap;
+        public BitmapWrapper(System.Drawing.Bitmap bitmap) { this.bitmap = bitmap; }
+        public T Unwrap<T>() where T : class => bitmap as T;
     }
 }

@@ -6,20 +6,25 @@ using System.Windows.Forms;
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
+using SMath.Math.Symbolic;
 
 namespace SMath.Controls
 {
     /// <summary>A definition "NAME:EXPR" or an evaluation "EXPR=" of the worksheet.</summary>
     public class MathRegion : RegionEvaluable
     {
-        /// <summary>The value of an evaluation, once the worksheet is evaluated.</summary>
+        /// <summary>The value of an evaluation or a definition, once the worksheet is evaluated.</summary>
         public TNumber Result;
+        /// <summary>The units an evaluation is shown in ("EXPR= @ UNITS").</summary>
+        public Term[] Units = new Term[0];
+        public SMath.Math.Boolean.OptimizationType Optimization;
 
         public MathRegion(SessionProfile sessionProfile) : base(sessionProfile) { }
         public MathRegion(MathRegion region) : base(region) { }
 
-        public bool IsEvaluation => Terms.Length > 0 && Terms.Last().Text == "=" && Terms.Last().Type == TermType.Operator;
-        Term[] Evaluated => IsEvaluation ? SMath.Manager.Expression.Split(Terms, Terms.Length - 1)[0] : Terms;
+        Term[] Shown => Terms.Length > 0 && Terms.Last().Text == "@" ? SMath.Manager.Expression.Split(Terms, Terms.Length - 1)[0] : Terms;
+        public bool IsEvaluation => Shown.Length > 0 && Shown.Last().Text == "=" && Shown.Last().Type == TermType.Operator;
+        Term[] Evaluated => IsEvaluation ? SMath.Manager.Expression.Split(Shown, Shown.Length - 1)[0] : Terms;
 
         /// <summary>"EXPR = VALUE" of an evaluation, the text of a definition.</summary>
         public string ResultText => IsEvaluation
@@ -27,6 +32,16 @@ namespace SMath.Controls
             : TermsConverter.ToString(Terms);
 
         public override RegionBase Clone() => new MathRegion(this);
+
+        /// <summary>The name, the value (without its units) and the units of a definition or evaluation.</summary>
+        public bool SplitToComponents(ref bool option, ref MItem desc, ref string name, ref TNumber numValue, ref bool comment)
+        {
+            if (Result == null) return false;
+            name = TermsConverter.ToString(IsEvaluation ? Evaluated : SMath.Manager.Expression.Split(Terms, Terms.Length - 1)[0]);
+            numValue = Computation.NumericCalculation(Entry.Create(Result.ToTerms()), new Store());
+            desc = numValue.obj.Units;
+            return true;
+        }
 
         public override void OnCommandSend(string value) => OnCommandSend(TermsConverter.ToTerms(value));
         public void OnCommandSend(Term[] terms) { Terms = terms; RequestEvaluation(true); }
@@ -38,7 +53,12 @@ namespace SMath.Controls
             {
                 var entry = Entry.Create(Evaluated);
                 if (IsEvaluation) Result = Computation.NumericCalculation(entry, store);
-                else Computation.Preprocessing(entry, store);
+                else
+                {
+                    Computation.Preprocessing(entry, store);
+                    try { Result = Computation.NumericCalculation(entry.Items[1], store); }
+                    catch (Exception) { }
+                }
             }
             catch (Exception ex) { ErrorText = ex.Message; }
         }
@@ -58,4 +78,9 @@ namespace SMath.Controls
             Size = new Size(box.Size.Width + (int)size.Width + 1, box.Size.Height);
         }
     }
+}
+
+namespace SMath.Math.Boolean
+{
+    public enum OptimizationType { Symbolic, Numeric }
 }

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Collections.Generic;
 using SMath.Math;
+using SMath.Math.Symbolic;
 using Complex = System.Numerics.Complex;
 
 namespace SMath.Math.Numeric
@@ -12,8 +13,12 @@ namespace SMath.Math.Numeric
     /// <summary>What a TNumber holds: a real, complex, text or matrix value.</summary>
     public abstract class BaseEntry
     {
+        /// <summary>The value's units, carried as given.</summary>
+        public MItem Units { get; set; } = Constants.OneCopy;
         public abstract double ToDouble();
         public abstract Term[] ToTerms();
+        protected Term[] WithUnits(Term[] value) => Units.IsOne ? value : value.Concat(Units.Terms).Concat(new[] { new Term("*", TermType.Operator, 2) }).ToArray();
+        protected string WithUnits(string value) => Units.IsOne ? value : value + " " + Units;
         internal virtual Complex ToComplex() => ToDouble();
     }
 
@@ -32,9 +37,9 @@ namespace SMath.Math.Numeric
         {
             if (isText) return new[] { new Term(Text, TermType.Number, 0) };
             var t = new Term(System.Math.Abs(D).ToString("R", CultureInfo.InvariantCulture), TermType.Number, 0);
-            return D < 0 ? new[] { t, new Term("-", TermType.Operator, 1) } : new[] { t };
+            return WithUnits(D < 0 ? new[] { t, new Term("-", TermType.Operator, 1) } : new[] { t });
         }
-        public override string ToString() => isText ? Text : Format(D);
+        public override string ToString() => isText ? Text : WithUnits(Format(D));
 
         internal static string Format(double d) => System.Math.Round(d, 12).ToString("G10", CultureInfo.InvariantCulture);
     }
@@ -48,13 +53,13 @@ namespace SMath.Math.Numeric
         public override Term[] ToTerms()
         {
             var im = new Term(System.Math.Abs(Im).ToString("R", CultureInfo.InvariantCulture) + "i", TermType.Number, 0);
-            return new TDouble(Re).ToTerms().Concat(new[] { im, new Term(Im < 0 ? "-" : "+", TermType.Operator, 2) }).ToArray();
+            return WithUnits(new TDouble(Re).ToTerms().Concat(new[] { im, new Term(Im < 0 ? "-" : "+", TermType.Operator, 2) }).ToArray());
         }
         public override string ToString()
         {
             string im = TDouble.Format(System.Math.Abs(Im)) + "i";
-            if (Re == 0) return (Im < 0 ? "-" : "") + im;
-            return TDouble.Format(Re) + (Im < 0 ? "-" : "+") + im;
+            if (Re == 0) return WithUnits((Im < 0 ? "-" : "") + im);
+            return WithUnits(TDouble.Format(Re) + (Im < 0 ? "-" : "+") + im);
         }
     }
 
@@ -89,6 +94,7 @@ namespace SMath.Math.Numeric
 
         public TNumber(BaseEntry obj) { this.obj = obj; }
         public TNumber(double d) : this(new TDouble(d)) { }
+        public TNumber() : this(1) { }
 
         public Term[] ToTerms() => obj.ToTerms();
         public override string ToString() => obj.ToString();
@@ -96,11 +102,15 @@ namespace SMath.Math.Numeric
         public static implicit operator TNumber(double d) => new TNumber(d);
         public static implicit operator TNumber(BaseEntry b) => new TNumber(b);
 
-        public static TNumber operator +(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x + y);
-        public static TNumber operator -(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x - y);
-        public static TNumber operator -(TNumber a) => Elementwise(a, new TNumber(0), (x, y) => -x);
+        public static TNumber operator +(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x + y, Either);
+        public static TNumber operator -(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x - y, Either);
+        public static TNumber operator -(TNumber a) => Elementwise(a, new TNumber(0), (x, y) => -x, Either);
         public static TNumber operator /(TNumber a, TNumber b)
-            => b.obj is TMatrix ? throw new MathException("Division by a matrix.") : Elementwise(a, b, (x, y) => x / y);
+            => b.obj is TMatrix ? throw new MathException("Division by a matrix.") : Elementwise(a, b, (x, y) => x / y, (u, v) => Join(u, v, "/"));
+
+        static MItem Either(MItem u, MItem v) => u.IsOne ? v : u;
+        static MItem Join(MItem u, MItem v, string op)
+            => v.IsOne ? u : new MItem((u.IsOne ? new[] { new Term("1", TermType.Number, 0) } : u.Terms).Concat(v.Terms).Concat(new[] { new Term(op, TermType.Operator, 2) }).ToArray());
         public static TNumber operator *(TNumber a, TNumber b)
         {
             if (a.obj is TMatrix m && b.obj is TMatrix n)
@@ -116,14 +126,14 @@ namespace SMath.Math.Numeric
                     }
                 return new TMatrix(r);
             }
-            return Elementwise(a, b, (x, y) => x * y);
+            return Elementwise(a, b, (x, y) => x * y, (u, v) => u.IsOne ? v : Join(u, v, "*"));
         }
         public static TNumber operator ^(TNumber a, TNumber b)
             => a.obj is TMatrix || b.obj is TMatrix ? throw new MathException("Power of a matrix.")
              : Elementwise(a, b, (x, y) => y.Imaginary == 0 && x.Imaginary == 0 && (x.Real >= 0 || y.Real == System.Math.Round(y.Real)) ? System.Math.Pow(x.Real, y.Real) : Complex.Pow(x, y));
 
         /// <summary>Applies a scalar operation, element by element where a side is a matrix.</summary>
-        internal static TNumber Elementwise(TNumber a, TNumber b, Func<Complex, Complex, Complex> f)
+        internal static TNumber Elementwise(TNumber a, TNumber b, Func<Complex, Complex, Complex> f, Func<MItem, MItem, MItem> units = null)
         {
             if (a.obj is TMatrix m || b.obj is TMatrix)
             {
@@ -134,11 +144,13 @@ namespace SMath.Math.Numeric
                 var r = new TNumber[shape.Rows, shape.Cols];
                 for (int i = 0; i < shape.Rows; i++)
                     for (int j = 0; j < shape.Cols; j++)
-                        r[i, j] = Elementwise(x != null ? x.unit[i, j] : a, y != null ? y.unit[i, j] : b, f);
+                        r[i, j] = Elementwise(x != null ? x.unit[i, j] : a, y != null ? y.unit[i, j] : b, f, units);
                 return new TMatrix(r);
             }
             if (a.obj is TDouble s && s.isText || b.obj is TDouble t && t.isText) throw new MathException("Text is not a number.");
-            return FromComplex(f(a.obj.ToComplex(), b.obj.ToComplex()));
+            var result = FromComplex(f(a.obj.ToComplex(), b.obj.ToComplex()));
+            result.obj.Units = (units ?? ((u, v) => u))(a.obj.Units, b.obj.Units);
+            return result;
         }
 
         internal static TNumber FromComplex(Complex c) => c.Imaginary == 0 ? new TNumber(c.Real) : new TNumber(new TComplex(c.Real, c.Imaginary));

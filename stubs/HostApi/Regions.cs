@@ -17,7 +17,7 @@ namespace SMath.Controls
     public class FileParsingContext { }
 
     /// <summary>A region of the worksheet: its place, its painting, mouse and keyboard, history and XML.</summary>
-    public abstract class RegionBase
+    public abstract class RegionBase : IComparable<RegionBase>
     {
         public SessionProfile SessionProfile;
         public Point Location;
@@ -32,6 +32,33 @@ namespace SMath.Controls
 
         /// <summary>The worksheet the region (or the region that holds it) stands in.</summary>
         public Worksheet Parent { get => parent ?? Holder?.Parent; set => parent = value; }
+
+        // The region's look.
+        public bool Border;
+        public double FontHeight = 10;
+        public Color TextColor = Color.Black;
+        public Color BackColor = Color.White;
+        public virtual Font Font => new Font(FontFamily.GenericSansSerif, (float)FontHeight);
+
+        /// <summary>Lays the region out (its Size) by painting it once off screen.</summary>
+        public virtual void PrePainter() => DrawToBitmap(Color.White, false);
+
+        /// <summary>The region drawn on a background of its own.</summary>
+        public SMath.Drawing.IBitmap DrawToBitmap(Color background, bool selected)
+        {
+            using (var probe = new Bitmap(1, 1))
+            using (var g = Graphics.FromImage(probe)) OnPaint(new PaintEventArgs(g, new Rectangle(Point.Empty, Size)));
+            var bitmap = new Bitmap(System.Math.Max(1, Size.Width), System.Math.Max(1, Size.Height));
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(background);
+                OnPaint(new PaintEventArgs(g, new Rectangle(Point.Empty, Size)));
+            }
+            return new SMath.Drawing.BitmapWrapper(bitmap);
+        }
+
+        /// <summary>Regions sort by their place: top to bottom, then left to right.</summary>
+        public int CompareTo(RegionBase other) => Location.Y != other.Location.Y ? Location.Y.CompareTo(other.Location.Y) : Location.X.CompareTo(other.Location.X);
         public virtual Rectangle InnerBounds => new Rectangle(Point.Empty, Size);
 
         public event RegionChangedEventHandler Changed;
@@ -73,6 +100,64 @@ namespace SMath.Controls
 
         public void CreateDescription() => Description = new RegionDescription();
         public virtual void OnEvaluation(Store store) { }
+    }
+
+    /// <summary>A region whose text can be given per language.</summary>
+    public abstract class RegionTranslatable : RegionBase
+    {
+        protected string Text = "";
+        string translation = "";
+        protected RegionTranslatable(SessionProfile sessionProfile) : base(sessionProfile) { }
+        public void SetTranslationValue(string text, string language) => translation = text;
+        public void SetCurrentValue() { Text = translation; PrePainter(); }
+        public override string ToString() => Text;
+    }
+
+    public interface IRegionFormatable
+    {
+        bool Bold { get; set; }
+        bool Italic { get; set; }
+        bool Underline { get; set; }
+    }
+
+    /// <summary>A text region.</summary>
+    public class TextRegion : RegionTranslatable, IRegionFormatable
+    {
+        public bool Bold { get; set; }
+        public bool Italic { get; set; }
+        public bool Underline { get; set; }
+
+        public TextRegion(SessionProfile sessionProfile) : base(sessionProfile) { }
+        public override RegionBase Clone() => (RegionBase)MemberwiseClone();
+        public override Font Font => new Font(FontFamily.GenericSansSerif, (float)FontHeight, (Bold ? FontStyle.Bold : 0) | (Italic ? FontStyle.Italic : 0) | (Underline ? FontStyle.Underline : 0));
+
+        public override void OnPaint(PaintEventArgs e)
+        {
+            using (var font = Font)
+            {
+                Size = Size.Ceiling(e.Graphics.MeasureString(Text, font));
+                using (var back = new SolidBrush(BackColor)) e.Graphics.FillRectangle(back, new Rectangle(Point.Empty, Size));
+                using (var brush = new SolidBrush(TextColor)) e.Graphics.DrawString(Text, font, brush, 0, 0);
+            }
+        }
+    }
+
+    /// <summary>The top or bottom line of an area of regions, which can be collapsed.</summary>
+    public class AreaRegion : RegionBase
+    {
+        public bool Top;
+        public bool Collapsed;
+        public string Label = "";
+
+        public AreaRegion(SessionProfile sessionProfile) : base(sessionProfile) { }
+        public override RegionBase Clone() => (RegionBase)MemberwiseClone();
+        public void Collapse(bool collapse) => Collapsed = collapse;
+
+        public override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.DrawLine(Pens.Gray, 0, Size.Height / 2, Size.Width, Size.Height / 2);
+            using (var font = Font) e.Graphics.DrawString((Collapsed ? "+ " : "") + Label, font, Brushes.Black, 0, 0);
+        }
     }
 
     public class RegionDescription

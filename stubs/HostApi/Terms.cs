@@ -61,11 +61,19 @@ namespace SMath.Math
     }
 
     /// <summary>The definitions in worksheet order; the newest definition of a name wins.</summary>
+    public class EvaluationContext
+    {
+        public SessionProfile SessionProfile;
+        public EvaluationContext(SessionProfile sessionProfile) { SessionProfile = sessionProfile; }
+        public virtual Store CreateStore() => new Store(this);
+    }
+
     public class Store : IEnumerable<Definition>
     {
         readonly List<Definition> definitions = new List<Definition>();
 
         public Store() { }
+        public Store(EvaluationContext context) { }
         public Store(Store other) { definitions.AddRange(other.definitions); }
 
         public int Count => definitions.Count;
@@ -138,6 +146,9 @@ namespace SMath.Manager
 
         public override bool Equals(object obj) => obj is Term t && t.Text == Text && t.Type == Type && t.ArgsCount == ArgsCount;
         public override int GetHashCode() => (Text ?? "").GetHashCode() ^ ArgsCount;
+        public static bool operator ==(Term a, Term b) => Equals(a, b);
+        public static bool operator !=(Term a, Term b) => !Equals(a, b);
+        public Term(Term term) : this(term.Text, term.Type, term.ArgsCount) { }
         public override string ToString() => Text;
         public Entry ToEntry() => Entry.Create(new[] { this });
     }
@@ -154,5 +165,6 @@ namespace SMath.Manager
     {
         public static char ArgumentsSeparator = ';';
         public static char DecimalSymbol = '.';
+        public static string CurLang3Letter = "ENG";
     }
 }

@@ -25,3 +25,13 @@ namespace SMath.Math.Symbolic
         public static MItem OneCopy => new MItem(new Term[0]);
     }
 }
+
+namespace SMath.Math
+{
+    /// <summary>The unit names the engine knows: a name not defined in the worksheet that is one of these is that unit.</summary>
+    public static class UnitsManager
+    {
+        public static readonly string[] Names = { "m", "cm", "mm", "km", "s", "min", "h", "kg", "g", "A", "K", "mol", "cd", "N", "Pa", "bar", "J", "W", "V", "Ω", "Hz", "L", "deg" };
+        public static bool IsUnit(string name) => Names.Contains(name);
+    }
+}
