@@ -111,7 +111,15 @@ namespace SMath.Controls
             snapPen = new ColorPen(Color.Green);
             snapPen.DashStyle = StrokeStyle.Dotted;
             CoordShift = new PointF(0f, 0f);
+            dblclick = new System.Windows.Forms.Timer { Interval = System.Windows.Forms.SystemInformation.DoubleClickTime };
+            dblclick.Tick += (sender, args) => dblclick.Enabled = false;
         }
+
+        /// <summary>
+        /// Enabled from a mouse up for the system's double-click time: a second click within it
+        /// opens the properties dialog.
+        /// </summary>
+        private System.Windows.Forms.Timer dblclick;
 
 
         /// <summary>
@@ -240,19 +248,19 @@ namespace SMath.Controls
             {
                 if (value == "LEFT")
                 {
-                    CurrentShape.Bounds.Offset(-10f, 0f);
+                    CurrentShape.Bounds = new RectangleF(CurrentShape.Bounds.Location + new SizeF(-10f, 0f), CurrentShape.Bounds.Size);
                 }
                 else if (value == "RIGHT")
                 {
-                    CurrentShape.Bounds.Offset(10f, 0f);
+                    CurrentShape.Bounds = new RectangleF(CurrentShape.Bounds.Location + new SizeF(10f, 0f), CurrentShape.Bounds.Size);
                 }
                 else if (value == "TOP")
                 {
-                    CurrentShape.Bounds.Offset(0f, -10f);
+                    CurrentShape.Bounds = new RectangleF(CurrentShape.Bounds.Location + new SizeF(0f, -10f), CurrentShape.Bounds.Size);
                 }
                 else if (value == "BOTTOM")
                 {
-                    CurrentShape.Bounds.Offset(0f, 10f);
+                    CurrentShape.Bounds = new RectangleF(CurrentShape.Bounds.Location + new SizeF(0f, 10f), CurrentShape.Bounds.Size);
                 }
             }
             base.OnCommandSend(value);

@@ -8,6 +8,8 @@ namespace SMath.Controls
 {
     internal class DrawingPanelImpl : IPluginCustomRegion
     {
+        AssemblyInfo[] IPlugin.Dependences => new AssemblyInfo[0];
+
         string IPluginCustomRegion.TagName
         {
             get { return "modeller"; }

@@ -166,12 +166,17 @@ namespace SMath.Manager
         public static char DecimalSymbolSystem = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
         public static int SnapToGrid(int value) => (value + CanvasGridSize - 1) / CanvasGridSize * CanvasGridSize;
         public static int ScreenFactorAccept(int value) => value;
+        public static Color GetColorByName(string name) => Color.FromName(name);
+        public static bool IsShiftKeyPressed => (Control.ModifierKeys & Keys.Shift) != 0;
         public static readonly AssemblyInfo Info = new AssemblyInfo("Host stand-in", typeof(GlobalProfile).Assembly.GetName().Version, Guid.Empty);
     }
 
     public class Specifics
     {
         public Bitmap StreamToBitmap(Stream stream) => new Bitmap(stream);
+        public string GenericMonospace => FontFamily.GenericMonospace.Name;
+        public SMath.Drawing.IBitmap CreateBitmap(int width, int height) => new SMath.Drawing.BitmapWrapper(new Bitmap(System.Math.Max(1, width), System.Math.Max(1, height)));
+        public SMath.Drawing.IGraphics GraphicsFromBitmap(SMath.Drawing.IBitmap bitmap) => new SMath.Drawing.GraphicsAdapter(Graphics.FromImage(bitmap.Unwrap<Bitmap>()));
     }
 }
 
@@ -191,6 +196,7 @@ namespace SMath.Drawing
     public interface IBitmap
     {
         T Unwrap<T>() where T : class;
+        void Rotate(int degrees);
     }
 
     class BitmapWrapper : IBitmap
@@ -198,5 +204,6 @@ namespace SMath.Drawing
         readonly System.Drawing.Bitmap bitmap;
         public BitmapWrapper(System.Drawing.Bitmap bitmap) { this.bitmap = bitmap; }
         public T Unwrap<T>() where T : class => bitmap as T;
+        public void Rotate(int degrees) => bitmap.RotateFlip(degrees == 90 ? System.Drawing.RotateFlipType.Rotate90FlipNone : degrees == 180 ? System.Drawing.RotateFlipType.Rotate180FlipNone : System.Drawing.RotateFlipType.Rotate270FlipNone);
     }
 }

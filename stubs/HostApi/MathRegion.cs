@@ -17,7 +17,7 @@ namespace SMath.Controls
         public TNumber Result;
         /// <summary>The units an evaluation is shown in ("EXPR= @ UNITS").</summary>
         public Term[] Units = new Term[0];
-        public SMath.Math.Boolean.OptimizationType Optimization;
+        public OptimizationType Optimization;
 
         public MathRegion(SessionProfile sessionProfile) : base(sessionProfile) { }
         public MathRegion(MathRegion region) : base(region) { }
@@ -80,7 +80,7 @@ namespace SMath.Controls
     }
 }
 
-namespace SMath.Math.Boolean
+namespace SMath.Manager
 {
-    public enum OptimizationType { Symbolic, Numeric }
+    public enum OptimizationType { Symbolic, Numeric, Partial }
 }

@@ -20,6 +20,9 @@ namespace SMath.Math.Numeric
         protected Term[] WithUnits(Term[] value) => Units.IsOne ? value : value.Concat(Units.Terms).Concat(new[] { new Term("*", TermType.Operator, 2) }).ToArray();
         protected string WithUnits(string value) => Units.IsOne ? value : value + " " + Units;
         internal virtual Complex ToComplex() => ToDouble();
+        /// <summary>The value as text with the given decimal places and digits.</summary>
+        public virtual string ToString(int decimalPlaces, int digits) => ToString();
+        public string ToString(int decimalPlaces, int digits, FractionsType fractions, bool exponent) => ToString(decimalPlaces, digits);
     }
 
     public class TDouble : BaseEntry
@@ -31,6 +34,8 @@ namespace SMath.Math.Numeric
         public TDouble(double d) { D = d; }
         public TDouble(string text) { Text = text.StartsWith("\"") ? text : "\"" + text + "\""; }
         public bool isText => Text != null;
+        public static explicit operator TDouble(double d) => new TDouble(d);
+        public override string ToString(int decimalPlaces, int digits) => isText ? Text : WithUnits(System.Math.Round(D, decimalPlaces).ToString("G" + digits, CultureInfo.InvariantCulture));
 
         public override double ToDouble() => isText ? throw new MathException("Text is not a number.") : D;
         public override Term[] ToTerms()
@@ -84,6 +89,7 @@ namespace SMath.Math.Numeric
         public override string ToString()
             => "[" + string.Join("; ", Enumerable.Range(0, Rows).Select(i => string.Join(" ", Enumerable.Range(0, Cols).Select(j => unit[i, j].ToString())))) + "]";
 
+        public TNumber this[int row, int column] => unit[row, column];
         public static explicit operator TMatrix(TNumber n) => n.obj as TMatrix ?? throw new InvalidCastException("Argument must be a matrix.");
     }
 
@@ -100,6 +106,10 @@ namespace SMath.Math.Numeric
         public override string ToString() => obj.ToString();
 
         public static implicit operator TNumber(double d) => new TNumber(d);
+        public static bool operator ==(TNumber a, TNumber b) => ReferenceEquals(a, b) || (a is object && b is object && a.ToString() == b.ToString());
+        public static bool operator !=(TNumber a, TNumber b) => !(a == b);
+        public override bool Equals(object obj) => obj is TNumber n && this == n;
+        public override int GetHashCode() => ToString().GetHashCode();
         public static implicit operator TNumber(BaseEntry b) => new TNumber(b);
 
         public static TNumber operator +(TNumber a, TNumber b) => Elementwise(a, b, (x, y) => x + y, Either);
@@ -154,6 +164,27 @@ namespace SMath.Math.Numeric
         }
 
         internal static TNumber FromComplex(Complex c) => c.Imaginary == 0 ? new TNumber(c.Real) : new TNumber(new TComplex(c.Real, c.Imaginary));
+    }
+}
+
+namespace SMath.Math.Numeric
+{
+    public enum FractionsType { Standard, Decimal }
+
+    /// <summary>A fraction n/d.</summary>
+    public class TFraction : BaseEntry
+    {
+        public double Numerator, Denominator;
+        public TFraction(double numerator, double denominator) { Numerator = numerator; Denominator = denominator; }
+        public override double ToDouble() => Numerator / Denominator;
+        public override Term[] ToTerms() => new TDouble(ToDouble()).ToTerms();
+        public override string ToString() => Numerator + "/" + Denominator;
+    }
+
+    public static class MathMethods
+    {
+        /// <summary>A number written out in full, with '.' as decimal symbol.</summary>
+        public static string LongNumber(double value) => value.ToString("0.###############", CultureInfo.InvariantCulture);
     }
 }
 

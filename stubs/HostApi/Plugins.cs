@@ -2,6 +2,7 @@
 using SMath.Manager;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SMath.Controls;
 using SMath.Math;
 using SMath.Math.Numeric;
@@ -84,6 +85,8 @@ namespace SMath.Manager
     {
         public string Abbr;
         public Language(string abbr) { Abbr = abbr; }
+        /// <summary>The host's interface texts by number (76: the DXF export button).</summary>
+        public string[] StringsGUI = Enumerable.Range(0, 100).Select(i => i == 76 ? "Export to DXF" : "").ToArray();
     }
 
     public class SessionProfile

@@ -38,7 +38,10 @@ namespace SMath.Controls
         public double FontHeight = 10;
         public Color TextColor = Color.Black;
         public Color BackColor = Color.White;
-        public virtual Font Font => new Font(FontFamily.GenericSansSerif, (float)FontHeight);
+        public virtual SMath.Drawing.FontInfo Font => new SMath.Drawing.FontInfo(FontFamily.GenericSansSerif.Name, (float)FontHeight);
+        /// <summary>True while the host evaluates the worksheet.</summary>
+        public virtual bool InEvaluation { get; set; }
+        protected virtual Rectangle ResizeBounds => new Rectangle(Point.Empty, Size);
 
         /// <summary>Lays the region out (its Size) by painting it once off screen.</summary>
         public virtual void PrePainter() => DrawToBitmap(Color.White, false);
@@ -70,6 +73,18 @@ namespace SMath.Controls
         public virtual void OnMouseMove(MouseEventArgs e) { }
         public virtual void OnCommandSend(string value) { }
         public virtual void Invalidate() { }
+
+        // The host calls these forms; by default they hand on to the WinForms-args forms above.
+        public virtual void OnPaint(PaintEventOptions e) => OnPaint(new PaintEventArgs(e.Graphics.Unwrap(), e.ClipRectangle));
+        public virtual void OnMouseDown(MouseEventOptions e) => OnMouseDown(e.ToArgs());
+        public virtual void OnMouseUp(MouseEventOptions e) => OnMouseUp(e.ToArgs());
+        public virtual void OnMouseMove(MouseEventOptions e) => OnMouseMove(e.ToArgs());
+        public virtual bool OnMouseWheel(MouseEventOptions e, int wheelDelta) => false;
+        public virtual CursorType GetCursorType(MouseEventOptions e) => CursorType.Default;
+
+        /// <summary>Called before OnEvaluation each time the worksheet is evaluated.</summary>
+        public virtual void InitLayout(Store store) { }
+        public void ShowError(Exception error, Term term) => ErrorText = error.Message;
 
         /// <summary>Asks the host to evaluate the worksheet again.</summary>
         public virtual void RequestEvaluation(bool createHistoryStep) => Parent?.RequestEvaluation();
@@ -113,15 +128,9 @@ namespace SMath.Controls
         public override string ToString() => Text;
     }
 
-    public interface IRegionFormatable
-    {
-        bool Bold { get; set; }
-        bool Italic { get; set; }
-        bool Underline { get; set; }
-    }
 
     /// <summary>A text region.</summary>
-    public class TextRegion : RegionTranslatable, IRegionFormatable
+    public class TextRegion : RegionTranslatable, SMath.Math.Boolean.IRegionFormatable
     {
         public bool Bold { get; set; }
         public bool Italic { get; set; }
@@ -129,11 +138,11 @@ namespace SMath.Controls
 
         public TextRegion(SessionProfile sessionProfile) : base(sessionProfile) { }
         public override RegionBase Clone() => (RegionBase)MemberwiseClone();
-        public override Font Font => new Font(FontFamily.GenericSansSerif, (float)FontHeight, (Bold ? FontStyle.Bold : 0) | (Italic ? FontStyle.Italic : 0) | (Underline ? FontStyle.Underline : 0));
+        public override SMath.Drawing.FontInfo Font => new SMath.Drawing.FontInfo(FontFamily.GenericSansSerif.Name, (float)FontHeight, (Bold ? FontStyle.Bold : 0) | (Italic ? FontStyle.Italic : 0) | (Underline ? FontStyle.Underline : 0));
 
         public override void OnPaint(PaintEventArgs e)
         {
-            using (var font = Font)
+            using (Font font = Font)
             {
                 Size = Size.Ceiling(e.Graphics.MeasureString(Text, font));
                 using (var back = new SolidBrush(BackColor)) e.Graphics.FillRectangle(back, new Rectangle(Point.Empty, Size));
@@ -156,7 +165,7 @@ namespace SMath.Controls
         public override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.DrawLine(Pens.Gray, 0, Size.Height / 2, Size.Width, Size.Height / 2);
-            using (var font = Font) e.Graphics.DrawString((Collapsed ? "+ " : "") + Label, font, Brushes.Black, 0, 0);
+            using (Font font = Font) e.Graphics.DrawString((Collapsed ? "+ " : "") + Label, font, Brushes.Black, 0, 0);
         }
     }
 
@@ -195,6 +204,31 @@ namespace SMath.Controls
         public override void OnMouseUp(MouseEventArgs e) => canv.OnMouseUp(e);
         public override void OnMouseMove(MouseEventArgs e) => canv.OnMouseMove(e);
         public override void OnCommandSend(string value) => canv.OnCommandSend(value);
+        public override void OnPaint(PaintEventOptions e) => canv.OnPaint(e);
+        public override void OnMouseDown(MouseEventOptions e) => canv.OnMouseDown(e);
+        public override void OnMouseUp(MouseEventOptions e) => canv.OnMouseUp(e);
+        public override void OnMouseMove(MouseEventOptions e) => canv.OnMouseMove(e);
+        public override bool OnMouseWheel(MouseEventOptions e, int wheelDelta) => canv.OnMouseWheel(e, wheelDelta);
+        public override CursorType GetCursorType(MouseEventOptions e) => canv.GetCursorType(e);
+        public override bool InEvaluation { get => base.InEvaluation; set => base.InEvaluation = value; }
+
+        public T GetCanvas() => canv;
+
+        /// <summary>The region's status line; the host shows it.</summary>
+        public string Status;
+        public void ChangeStatus(string status) { Status = status; Parent?.RequestEvaluation(); }
+
+        /// <summary>Runs the context-menu button with that Name, as a click on it would.</summary>
+        public void ClickMenuButton(string name)
+        {
+            var plugin = PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.RegionType == GetType());
+            var context = new MenuContext { SessionProfile = SessionProfile, CurrentRegions = new RegionBase[] { this } };
+            var button = MenuButton.Find(plugin.GetContextMenuItems(context), name);
+            button.Action(new MenuButtonArgs { SessionProfile = SessionProfile, CurrentRegion = this, MenuButton = button, DialogPath = DialogPath });
+        }
+
+        /// <summary>The file a save dialog gives, set by the host before a button runs.</summary>
+        public string DialogPath;
     }
 
     public class HistoryStepBase
@@ -214,9 +248,28 @@ namespace SMath.Controls
         bool CreateControlContent(Control control, ref bool showOrdinal);
     }
 
+    public enum WorksheetEditStatus { Normal, EditRaw }
+
     /// <summary>The regions in worksheet order; the host evaluates them in order into a fresh store.</summary>
     public class Worksheet
     {
+        public WorksheetEditStatus Status;
+        /// <summary>The definitions of the whole worksheet, evaluated into a fresh store.</summary>
+        public EvaluationContext GetEvaluationContext() => new WorksheetContext(this);
+
+        class WorksheetContext : EvaluationContext
+        {
+            readonly Worksheet sheet;
+            public WorksheetContext(Worksheet sheet) : base(SessionsManager.Current) { this.sheet = sheet; }
+            public override Store CreateStore()
+            {
+                var store = new Store();
+                foreach (var math in sheet.Regions.OfType<MathRegion>().Where(m => !m.IsEvaluation))
+                    Computation.Preprocessing(Entry.Create(math.Terms), store);
+                return store;
+            }
+        }
+
         public readonly List<RegionBase> Regions = new List<RegionBase>();
         public PageModel PageModel = new PageModel();
         public PagesOptions PagesOptions = new PagesOptions();
@@ -232,7 +285,10 @@ namespace SMath.Controls
             foreach (var region in Regions.OfType<RegionEvaluable>())
             {
                 region.ErrorText = null;
+                region.InEvaluation = true;
+                region.InitLayout(store);
                 region.OnEvaluation(store);
+                region.InEvaluation = false;
             }
         }
     }
@@ -271,6 +327,10 @@ namespace SMath.Manager
         public MenuButton(string text) { Text = text; }
         public MenuButton(string text, Action<MenuButtonArgs> action) : this(text) { Action = action; }
         public void AppendChild(MenuButton child) => Children.Add(child);
+
+        /// <summary>The button whose text or Name is given, in the buttons or their submenus.</summary>
+        public static MenuButton Find(IEnumerable<MenuButton> buttons, string textOrName)
+            => buttons.Select(b => b.Text == textOrName || b.Name == textOrName ? b : Find(b.Children, textOrName)).FirstOrDefault(b => b != null);
     }
 
     public class MenuButtonArgs
@@ -286,5 +346,16 @@ namespace SMath.Manager
     {
         public SessionProfile SessionProfile;
         public RegionBase[] CurrentRegions;
+    }
+}
+
+namespace SMath.Math.Boolean
+{
+    /// <summary>A region whose text can be bold, italic or underlined.</summary>
+    public interface IRegionFormatable
+    {
+        bool Bold { get; set; }
+        bool Italic { get; set; }
+        bool Underline { get; set; }
     }
 }

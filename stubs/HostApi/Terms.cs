@@ -54,10 +54,11 @@ namespace SMath.Math
         public Entry Result => Answer == null ? null : Entry.Create(Answer);
         public bool IsFunction;
 
-        public Definition(string name, Term[] variables, Term[] answer, bool isFunction)
+        public Definition(string name, Term[] answer, Term[] variables, bool isFunction)
         {
             Name = name; Variables = variables ?? new Term[0]; Answer = answer; IsFunction = isFunction;
         }
+        public Definition(string name, Term[] answer, Term[] variables) : this(name, answer, variables, variables.Length > 0) { }
     }
 
     /// <summary>The definitions in worksheet order; the newest definition of a name wins.</summary>
@@ -74,6 +75,8 @@ namespace SMath.Math
 
         public Store() { }
         public Store(EvaluationContext context) { }
+        public OptimizationType Optimization;
+        public string OutputUnitsSystem = "SI";
         public Store(Store other) { definitions.AddRange(other.definitions); }
 
         public int Count => definitions.Count;
@@ -82,12 +85,13 @@ namespace SMath.Math
         public void AddDefinition(Entry name, Entry value)
         {
             bool function = name.Type == TermType.Function;
-            definitions.Add(new Definition(name.Text, name.Items.Select(i => i.ToTerm()).ToArray(), value.ToTerms(), function));
+            definitions.Add(new Definition(name.Text, value.ToTerms(), name.Items.Select(i => i.ToTerm()).ToArray(), function));
         }
         public void AddDefinition(string name, Term[] variables, Entry value) => AddDefinition(name, variables, value.ToTerms());
         public void AddDefinition(string name, Term[] variables, Term[] answer)
-            => definitions.Add(new Definition(name, variables, answer, variables.Length > 0));
+            => definitions.Add(new Definition(name, answer, variables));
         /// <summary>Adds a definition, replacing an earlier one of the same name and kind.</summary>
+        public void AppendDefinition(string name, Term[] variables, Entry value) => AppendDefinition(name, variables, value.ToTerms());
         public void AppendDefinition(string name, Term[] variables, Term[] answer)
         {
             definitions.RemoveAll(d => d.Name == name && d.IsFunction == variables.Length > 0);
@@ -125,6 +129,7 @@ namespace SMath.Math
     public class MathException : Exception
     {
         public MathException(string message) : base(message) { }
+        public MathException(string message, Term term) : base(message) { }
     }
 }
 
@@ -141,8 +146,9 @@ namespace SMath.Manager
         public TermType Type;
         public int ArgsCount;
 
-        public Term(string text, TermType type, int argsCount) { Text = text; Type = type; ArgsCount = argsCount; }
+        public Term(string text, TermType type, int argsCount = 0) { Text = text; Type = type; ArgsCount = argsCount; }
         public Term(string text) : this(text, TermType.Undefined, 0) { }
+        public static Term Empty => new Term("", TermType.Undefined, 0);
 
         public override bool Equals(object obj) => obj is Term t && t.Text == Text && t.Type == Type && t.ArgsCount == ArgsCount;
         public override int GetHashCode() => (Text ?? "").GetHashCode() ^ ArgsCount;
