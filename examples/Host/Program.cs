@@ -18,13 +18,15 @@ namespace Host
         static readonly Worksheet sheet = new Worksheet();
         static readonly Dictionary<RegionBase, List<HistoryStepBase>> history = new Dictionary<RegionBase, List<HistoryStepBase>>();
         static readonly Dictionary<RegionBase, string> shown = new Dictionary<RegionBase, string>();
+        static readonly Dictionary<RegionBase, string> statuses = new Dictionary<RegionBase, string>();
         static RegionBase current;
         static bool applying;
 
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: Host.exe SCRIPT (- for standard input)"); return 2; }
-            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL(), new PdfFileType.SavePageToPdf(), new MathcadEFIPlugin.Plugin(), new ExcelFileType.ExcelFiles() })
+            foreach (IPlugin plugin in new IPlugin[] { new DotNumericsPlugin.Plugin(), new CheckBoxPlugin.Implementer(), new ElectricalEngineeringLibrary.EEL(), new PdfFileType.SavePageToPdf(), new MathcadEFIPlugin.Plugin(), new ExcelFileType.ExcelFiles(),
+                (IPlugin)Activator.CreateInstance(typeof(SMath.Controls.ModellerRegion).Assembly.GetType("SMath.Controls.DrawingPanelImpl"), true) })
             {
                 plugin.Initialize();
                 PluginsManager.Plugins.Add(plugin);
@@ -66,9 +68,30 @@ namespace Host
                     current.OnCommandSend(rest == "space" ? " " : rest);
                     break;
                 case "click":
-                    var e = new MouseEventArgs(MouseButtons.Left, 1, int.Parse(words[1]), int.Parse(words[2]), 0);
-                    current.OnMouseDown(e);
-                    current.OnMouseUp(e);
+                case "drag":
+                    var points = words.Skip(1).Select(int.Parse).ToArray();
+                    var down = new MouseEventOptions(MouseButtons.Left, 1, new Point(points[0], points[1]));
+                    var up = new MouseEventOptions(MouseButtons.Left, 1, new Point(points[points.Length - 2], points[points.Length - 1]));
+                    current.OnMouseDown(down);
+                    current.OnMouseMove(up);
+                    current.OnMouseUp(up);
+                    break;
+                case "wheel":
+                    current.OnMouseWheel(new MouseEventOptions(MouseButtons.None, 0, new Point(current.Size.Width / 2, current.Size.Height / 2)), int.Parse(rest));
+                    break;
+                case "menu":
+                    var owner = PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.RegionType == current.GetType());
+                    var menu = owner.GetContextMenuItems(new MenuContext { SessionProfile = SessionsManager.Current, CurrentRegions = new[] { current } });
+                    string text = rest, dialogPath = null;
+                    var item = MenuButton.Find(menu, text);
+                    if (item == null && words.Length > 2)
+                    {
+                        dialogPath = words.Last();
+                        text = rest.Substring(0, rest.Length - dialogPath.Length).Trim();
+                        item = MenuButton.Find(menu, text);
+                    }
+                    if (item == null) throw new Exception("no menu button " + text);
+                    item.Action(new MenuButtonArgs { SessionProfile = SessionsManager.Current, CurrentRegion = current, MenuButton = item, DialogPath = dialogPath });
                     break;
                 case "undo":
                     var steps = history[current];
@@ -130,8 +153,11 @@ namespace Host
             foreach (var region in sheet.Regions)
             {
                 shown.TryGetValue(region, out var before);
-                if (region.ErrorText != before && region.ErrorText != null) Console.WriteLine("error: " + region.ErrorText);
+                if (region.ErrorText != before && !string.IsNullOrEmpty(region.ErrorText)) Console.WriteLine("error: " + region.ErrorText);
                 shown[region] = region.ErrorText;
+                statuses.TryGetValue(region, out before);
+                if (region.Status != before && region.Status != null) Console.WriteLine("status: " + region.Status);
+                statuses[region] = region.Status;
             }
         }
 
@@ -210,9 +236,12 @@ namespace Host
                 foreach (var background in backgrounds) g.DrawImage(background.Value, new Rectangle(new Point(0, background.Key * page.Height), page));
                 foreach (var region in sheet.Regions)
                 {
+                    region.PrePainter();
+                    g.SetClip(new Rectangle(region.Location, region.Size));
                     g.TranslateTransform(region.Location.X, region.Location.Y);
-                    region.OnPaint(new PaintEventArgs(g, new Rectangle(Point.Empty, region.Size)));
+                    region.OnPaint(new PaintEventOptions(new SMath.Drawing.GraphicsAdapter(g), new Rectangle(Point.Empty, region.Size)));
                     g.ResetTransform();
+                    g.ResetClip();
                 }
                 bitmap.Save(path, ImageFormat.Png);
             }

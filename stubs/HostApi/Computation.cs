@@ -20,6 +20,7 @@ namespace SMath.Math
                     return Literal(e.Text);
                 case TermType.Undefined:
                     if (e.Text == "π") return System.Math.PI;
+                    if (double.TryParse(e.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number)) return number;
                     var def = store.Find(e.Text, false);
                     if (def == null && UnitsManager.IsUnit(e.Text)) return new TDouble(1) { Units = new MItem(new[] { e.ToTerm() }) };
                     if (def == null) throw new MathException(e.Text + " not defined.");
@@ -72,7 +73,7 @@ namespace SMath.Math
                     if (rows * cols != n - 2) throw new MathException(Errors.InvalidParameters);
                     var unit = new TNumber[rows, cols];
                     for (int k = 0; k < n - 2; k++) unit[k / cols, k % cols] = v[k];
-                    return new TMatrix(unit);
+                    return new TMatrix(unit) { IsSystem = e.Text == Functions.Sys };
                 }
                 case Functions.El:
                 {

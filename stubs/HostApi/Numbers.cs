@@ -71,6 +71,8 @@ namespace SMath.Math.Numeric
     public class TMatrix : BaseEntry
     {
         public TNumber[,] unit;
+        /// <summary>Made by sys (a system of items): written back as sys, not mat.</summary>
+        public bool IsSystem;
         public TMatrix(TNumber[,] unit) { this.unit = unit; }
         public int Rows => unit.GetLength(0);
         public int Cols => unit.GetLength(1);
@@ -83,7 +85,7 @@ namespace SMath.Math.Numeric
                 for (int j = 0; j < Cols; j++) list.AddRange(unit[i, j].obj.ToTerms());
             list.Add(new Term(Rows.ToString(), TermType.Number, 0));
             list.Add(new Term(Cols.ToString(), TermType.Number, 0));
-            list.Add(new Term(Functions.Mat, TermType.Function, Rows * Cols + 2));
+            list.Add(new Term(IsSystem ? Functions.Sys : Functions.Mat, TermType.Function, Rows * Cols + 2));
             return list.ToArray();
         }
         public override string ToString()

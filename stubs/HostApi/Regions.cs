@@ -24,6 +24,9 @@ namespace SMath.Controls
         public Size Size = new Size(100, 20);
         public bool Focused;
         public string ErrorText;
+        /// <summary>The region's status line; the host shows it.</summary>
+        public string Status;
+        public void ChangeStatus(string status) { Status = status; Parent?.RequestEvaluation(); }
         Worksheet parent;
         internal RegionBase Holder;
 
@@ -213,10 +216,6 @@ namespace SMath.Controls
         public override bool InEvaluation { get => base.InEvaluation; set => base.InEvaluation = value; }
 
         public T GetCanvas() => canv;
-
-        /// <summary>The region's status line; the host shows it.</summary>
-        public string Status;
-        public void ChangeStatus(string status) { Status = status; Parent?.RequestEvaluation(); }
 
         /// <summary>Runs the context-menu button with that Name, as a click on it would.</summary>
         public void ClickMenuButton(string name)
