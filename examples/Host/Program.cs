@@ -83,12 +83,12 @@ namespace Host
                     var owner = PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.RegionType == current.GetType());
                     var menu = owner.GetContextMenuItems(new MenuContext { SessionProfile = SessionsManager.Current, CurrentRegions = new[] { current } });
                     string text = rest, dialogPath = null;
-                    var item = MenuButton.Find(menu, text);
+                    var item = FindButton(menu, text);
                     if (item == null && words.Length > 2)
                     {
                         dialogPath = words.Last();
                         text = rest.Substring(0, rest.Length - dialogPath.Length).Trim();
-                        item = MenuButton.Find(menu, text);
+                        item = FindButton(menu, text);
                     }
                     if (item == null) throw new Exception("no menu button " + text);
                     item.Action(new MenuButtonArgs { SessionProfile = SessionsManager.Current, CurrentRegion = current, MenuButton = item, DialogPath = dialogPath });
@@ -159,6 +159,15 @@ namespace Host
                 if (region.Status != before && region.Status != null) Console.WriteLine("status: " + region.Status);
                 statuses[region] = region.Status;
             }
+        }
+
+        /// <summary>The button with that text or Name; "Submenu/Button" picks it in that submenu.</summary>
+        static MenuButton FindButton(IEnumerable<MenuButton> menu, string text)
+        {
+            int slash = text.IndexOf('/');
+            if (slash < 0) return MenuButton.Find(menu, text);
+            var submenu = MenuButton.Find(menu, text.Substring(0, slash));
+            return submenu == null ? null : FindButton(submenu.Children, text.Substring(slash + 1));
         }
 
         static IPluginCustomRegion PluginOf(RegionBase region)

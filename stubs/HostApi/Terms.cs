@@ -51,7 +51,7 @@ namespace SMath.Math
         public string Name;
         public Term[] Variables;
         public Term[] Answer;
-        public Entry Result => Answer == null ? null : Entry.Create(Answer);
+        public Entry Result => Answer == null || Answer.Length == 0 ? null : Entry.Create(Answer);
         public bool IsFunction;
 
         public Definition(string name, Term[] answer, Term[] variables, bool isFunction)
