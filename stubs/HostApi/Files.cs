@@ -166,7 +166,7 @@ namespace SMath.Manager
         public static char DecimalSymbolSystem = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
         public static int SnapToGrid(int value) => (value + CanvasGridSize - 1) / CanvasGridSize * CanvasGridSize;
         public static int ScreenFactorAccept(int value) => value;
-        public static Color GetColorByName(string name) => Color.FromName(name);
+        public static Color GetColorByName(string name) => Color.FromName(name.Trim('"'));
         public static bool IsShiftKeyPressed => (Control.ModifierKeys & Keys.Shift) != 0;
         public static readonly AssemblyInfo Info = new AssemblyInfo("Host stand-in", typeof(GlobalProfile).Assembly.GetName().Version, Guid.Empty);
     }

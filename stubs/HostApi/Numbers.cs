@@ -28,23 +28,23 @@ namespace SMath.Math.Numeric
     public class TDouble : BaseEntry
     {
         public double D;
-        /// <summary>The text of a "string" value, quotes included; null for a number.</summary>
+        /// <summary>The text of a "string" value, without its quotes; null for a number.</summary>
         public string Text;
 
         public TDouble(double d) { D = d; }
-        public TDouble(string text) { Text = text.StartsWith("\"") ? text : "\"" + text + "\""; }
+        public TDouble(string text) { Text = text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\"") ? text.Substring(1, text.Length - 2) : text; }
         public bool isText => Text != null;
         public static explicit operator TDouble(double d) => new TDouble(d);
-        public override string ToString(int decimalPlaces, int digits) => isText ? Text : WithUnits(System.Math.Round(D, decimalPlaces).ToString("G" + digits, CultureInfo.InvariantCulture));
+        public override string ToString(int decimalPlaces, int digits) => isText ? "\"" + Text + "\"" : WithUnits(System.Math.Round(D, decimalPlaces).ToString("G" + digits, CultureInfo.InvariantCulture));
 
         public override double ToDouble() => isText ? throw new MathException("Text is not a number.") : D;
         public override Term[] ToTerms()
         {
-            if (isText) return new[] { new Term(Text, TermType.Number, 0) };
+            if (isText) return new[] { new Term("\"" + Text + "\"", TermType.Number, 0) };
             var t = new Term(System.Math.Abs(D).ToString("R", CultureInfo.InvariantCulture), TermType.Number, 0);
             return WithUnits(D < 0 ? new[] { t, new Term("-", TermType.Operator, 1) } : new[] { t });
         }
-        public override string ToString() => isText ? Text : WithUnits(Format(D));
+        public override string ToString() => isText ? "\"" + Text + "\"" : WithUnits(Format(D));
 
         internal static string Format(double d) => System.Math.Round(d, 12).ToString("G10", CultureInfo.InvariantCulture);
     }

@@ -161,7 +161,7 @@ public partial class CEFIManager
 			}
 			case STRING:
 			{
-				string text = ((TDouble)value.obj).Text.Trim('"');
+				string text = ((TDouble)value.obj).Text;
 				byte[] bytes = System.Text.Encoding.Default.GetBytes(text + "\0");
 				IntPtr chars = allocate(bytes.Length);
 				Marshal.Copy(bytes, 0, chars, bytes.Length);
