@@ -199,6 +199,26 @@ namespace Tests
         }
 
         [Fact]
+        public void DoubleClickOpensThePropertiesDialogWhoseWidthIsApplied()
+        {
+            Insert("box", Box);
+            DropBox();
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<ShapeProperties>().FirstOrDefault();
+                if (form == null || !form.Visible) return;
+                Application.Idle -= idle;
+                form.Controls.OfType<TextBox>().ElementAt(2).Text = "60";
+                ((Button)form.AcceptButton).PerformClick();
+            };
+            Application.Idle += idle;
+            region.OnMouseDown(new MouseEventOptions(MouseButtons.Left, 1, new Point(60, 60)));
+            region.OnMouseUp(new MouseEventOptions(MouseButtons.Left, 1, new Point(60, 60)));
+            Assert.Equal(60, Img()[0, 3]);
+        }
+
+        [Fact]
         public void MistakesAreReported()
         {
             Insert(null, Box, "n:5", "Q:mat(0;zz;1;2)");
