@@ -38,7 +38,7 @@ namespace Host
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 try { Run(line); }
-                catch (Exception ex) { Console.WriteLine("error: " + ex.Message + (Environment.GetEnvironmentVariable("HOST_TRACE") != null ? ex.ToString() : "")); }
+                catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
             }
             foreach (var plugin in PluginsManager.Plugins) plugin.Dispose();
             return 0;

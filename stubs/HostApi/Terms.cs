@@ -19,7 +19,7 @@ namespace SMath.Math
         public Entry(Term term) : this(term.Text, term.Type, new Entry[0]) { }
         /// <summary>The entry of an expression written as text, such as "1" or "AbsTol".</summary>
         public Entry(string text) : this(Create(TermsConverter.ToTerms(text))) { }
-        public Entry(Entry e) : this(e.Text, e.Type, e.Items) { }
+        Entry(Entry e) : this(e.Text, e.Type, e.Items) { }
 
         public static Entry Create(IEnumerable<Term> terms)
         {
@@ -103,20 +103,13 @@ namespace SMath.Math
 
         public bool IsDefined(Entry name, bool function) => Find(name.Text, function, name.ArgsCount) != null;
 
-        public Store Clone() => new Store(this);
         public IEnumerator<Definition> GetEnumerator() => definitions.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public static class Operators
     {
-        public const string Add = "+";
-        public const string Sub = "-";
-        public const string Mul = "*";
         public const string Div = "/";
-        public const string Pow = "^";
-        public const string Definition = ":";
-        public const string Evaluation = "=";
     }
 
     public static class Errors
@@ -156,7 +149,6 @@ namespace SMath.Manager
         public static bool operator !=(Term a, Term b) => !Equals(a, b);
         public Term(Term term) : this(term.Text, term.Type, term.ArgsCount) { }
         public override string ToString() => Text;
-        public Entry ToEntry() => Entry.Create(new[] { this });
     }
 
     public static class Functions
