@@ -63,7 +63,7 @@ namespace Host
                     if (words.Length > 2) ((RegionEvaluable)menuArgs.CurrentRegion).Terms = TermsConverter.ToTerms(words[2]);
                     Add(menuArgs.CurrentRegion);
                     current = menuArgs.CurrentRegion;
-                    break;
+                    return;
                 case "key":
                     current.OnCommandSend(rest == "space" ? " " : rest);
                     break;
@@ -80,7 +80,7 @@ namespace Host
                     current.OnMouseWheel(new MouseEventOptions(MouseButtons.None, 0, new Point(current.Size.Width / 2, current.Size.Height / 2)), int.Parse(rest));
                     break;
                 case "menu":
-                    var owner = PluginsManager.Plugins.OfType<IPluginCustomRegion>().First(p => p.RegionType == current.GetType());
+                    var owner = PluginOf(current);
                     var menu = owner.GetContextMenuItems(new MenuContext { SessionProfile = SessionsManager.Current, CurrentRegions = new[] { current } });
                     string text = rest, dialogPath = null;
                     var item = FindButton(menu, text);
@@ -111,7 +111,7 @@ namespace Host
                     if (Path.GetExtension(rest) == ".sm") OpenWorksheet(rest);
                     else OpenFile(rest);
                     current = sheet.Regions.FirstOrDefault();
-                    break;
+                    return;
                 case "png":
                     Png(rest);
                     return;

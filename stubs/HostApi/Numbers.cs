@@ -138,7 +138,7 @@ namespace SMath.Math.Numeric
                     }
                 return new TMatrix(r);
             }
-            return Elementwise(a, b, (x, y) => x * y, (u, v) => u.IsOne ? v : Join(u, v, "*"));
+            return Elementwise(a, b, (x, y) => x * y, (u, v) => u * v);
         }
         public static TNumber operator ^(TNumber a, TNumber b)
             => a.obj is TMatrix || b.obj is TMatrix ? throw new MathException("Power of a matrix.")

@@ -213,7 +213,6 @@ namespace SMath.Controls
         public override void OnMouseMove(MouseEventOptions e) => canv.OnMouseMove(e);
         public override bool OnMouseWheel(MouseEventOptions e, int wheelDelta) => canv.OnMouseWheel(e, wheelDelta);
         public override CursorType GetCursorType(MouseEventOptions e) => canv.GetCursorType(e);
-        public override bool InEvaluation { get => base.InEvaluation; set => base.InEvaluation = value; }
 
         public T GetCanvas() => canv;
 

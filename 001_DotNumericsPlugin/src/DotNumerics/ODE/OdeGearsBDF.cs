@@ -8,9 +8,6 @@ namespace DotNumerics.ODE
     /// </summary>
     public class OdeGearsBDF : OdeSolver
     {
-        private double initialT;
-        private double[] initialY;
-
         public OdeGearsBDF(OdeFunction function, int numEquations) : base(function, numEquations)
         {
         }
@@ -25,10 +22,11 @@ namespace DotNumerics.ODE
         /// </summary>
         public double[] AbsTolArray => AbsTolerances;
 
+        /// <summary>
+        /// Solve is given the initial values again and starts from those, so nothing is kept here.
+        /// </summary>
         public void SetInitialValues(double t0, double[] y0)
         {
-            initialT = t0;
-            initialY = (double[])y0.Clone();
         }
 
         protected override int Order => 2;
