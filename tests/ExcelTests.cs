@@ -38,6 +38,11 @@ namespace Tests
             var red = sheet.CreateRow(3).CreateCell(0);
             red.SetCellValue("Warning");
             red.CellStyle = style;
+            return Write(book, extension);
+        }
+
+        static string Write(IWorkbook book, string extension)
+        {
             string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension);
             using (var stream = File.Create(path)) book.Write(stream);
             return path;
@@ -102,6 +107,23 @@ namespace Tests
             Assert.Equal(new[] { "B2 = 10 m", "B3 = 15 m" }, Shown(regions));
         }
 
+        [Fact]
+        public void TextsBeforeAValueAndLabelsBesideOneStayTexts()
+        {
+            var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
+            var row = book.CreateSheet("Data").CreateRow(0);
+            row.CreateCell(0).SetCellValue("Label");
+            row.CreateCell(1).SetCellValue("Note");
+            row.CreateCell(2).SetCellValue(5);
+            row = book.GetSheet("Data").CreateRow(1);
+            row.CreateCell(0).SetCellValue(7);
+            row.CreateCell(1).SetCellValue("see below");
+            var (opened, regions, _) = Open(Write(book, ".xlsx"), o => { o.cbUnits.Checked = o.cbDescriptions.Checked = true; o.AcceptButton.PerformClick(); });
+            Assert.True(opened);
+            Assert.Equal(new[] { "Label", "Note", "see below" }, regions.OfType<TextRegion>().Select(t => t.ToString()));
+            Assert.Contains(regions, r => r is MathRegion m && m.ResultText == "A2:7");
+        }
+
         [Theory]
         [InlineData(".xlsx")]
         [InlineData(".xls")]
@@ -112,7 +134,7 @@ namespace Tests
             text.SetTranslationValue("Results", "ENG");
             text.SetCurrentValue();
             var regions = new List<RegionBase> { text };
-            foreach (var line in new[] { "a:3", "b:a*2", "b=" })
+            foreach (var line in new[] { "a:3", "b:a*2", "b=", "q=" })
                 regions.Add(new MathRegion(session) { Terms = TermsConverter.ToTerms(line) });
             var box = new MenuButtonArgs { SessionProfile = session };
             ((IPluginCustomRegion)PluginsManager.Plugins[1]).GetMenuItems(session)[0].Action(box);
@@ -135,6 +157,7 @@ namespace Tests
                     Assert.Equal(CellType.Numeric, sheet.GetRow(r).GetCell(1).CellType);
                     Assert.Equal(r == 1 ? 3 : 6, sheet.GetRow(r).GetCell(1).NumericCellValue);
                 }
+                Assert.Null(sheet.GetRow(4).GetCell(1));
                 Assert.Single(sheet.Workbook.GetAllPictures());
             }
         }

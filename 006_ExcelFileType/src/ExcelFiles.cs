@@ -181,10 +181,10 @@ namespace ExcelFileType
                         {
                             if (cell.CellType == CellType.String)
                             {
-                                // Text directly to the right of a numeric or formula cell is taken
-                                // as that cell's units. "**" becomes "^" so that Excel-style
-                                // powers parse, and "barg" is read as bar.
-                                if (tryToDefineUnits && (r >= 0 && c > 0) && (m[r, c - 1] != null))
+                                // Text directly to the right of a numeric or formula cell that
+                                // reads as units is taken as that cell's units. "**" becomes "^"
+                                // so that Excel-style powers parse, and "barg" is read as bar.
+                                if (tryToDefineUnits && (r >= 0 && c > 0) && (m[r, c - 1] != null) && IsUnits(cell, context.SessionProfile))
                                 {
                                     Term[] s = TermsConverter.ToTerms(cell.StringCellValue.Replace(" ", "").Replace("**", "^").Replace("barg", "bar"));
                                     int h2 = GlobalProfile.SnapToGrid(m[r, c - 1].Size.Height);
@@ -270,9 +270,10 @@ namespace ExcelFileType
                                         context.MetaData.Add("ENG", tisheetInfo);
                                     }
 
-                                    cellUTF = cell;
                                     // Flushes any earlier pending text as its own region before
                                     // this cell becomes the new pending text.
+                                    HandleDescription(context.SessionProfile, null, postRegions, ref cellUTF, ref x, y, ref yInc, true);
+                                    cellUTF = cell;
                                     HandleDescription(context.SessionProfile, null, postRegions, ref cellUTF, ref x, y, ref yInc, index==1);
                                     index++;
                                 }
@@ -453,6 +454,24 @@ namespace ExcelFileType
             regions.Sort(); //this allows to place assignment regions in proper order
 
             return true;
+        }
+
+        /// <summary>
+        /// Whether the text cell reads and evaluates as a unit expression, as units taken from it
+        /// are; a label or note does not, and stays text.
+        /// </summary>
+        bool IsUnits(ICell cell, SessionProfile sessionProfile)
+        {
+            try
+            {
+                SMath.Math.Store store = new SMath.Math.Store(new SMath.Math.EvaluationContext(sessionProfile));
+                SMath.Math.Computation.NumericCalculation(TermsConverter.ToTerms(cell.StringCellValue.Replace(" ", "").Replace("**", "^").Replace("barg", "bar")), ref store);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -638,11 +657,6 @@ namespace ExcelFileType
             RegionsEnumerator dc = manager.Content;
             dc.FilterInvisible = true;
 
-            MItem desc = default(MItem);
-            string name = null;
-            TNumber numValue = default(TNumber);
-            bool comment = false;
-
             while (dc.MoveNext())
             {
                 if (dc.Current is IRegionFormatable)
@@ -670,9 +684,12 @@ namespace ExcelFileType
                     string value = string.Empty;
 
                     bool option = true;
-                    // desc, name and numValue are declared outside the loop and passed by ref. A
-                    // region that fails to split can therefore reuse values left over from an
-                    // earlier region.
+                    // Each region starts with no name, value or units, so a region that fails to
+                    // split writes only what the fallback finds, never an earlier region's values.
+                    MItem desc = Constants.One;
+                    string name = null;
+                    TNumber numValue = default(TNumber);
+                    bool comment = false;
                     if (!mr.SplitToComponents(ref option, ref desc, ref name, ref numValue, ref comment))
                     {
                         SplitToComponents(mr, ref name, ref value);
