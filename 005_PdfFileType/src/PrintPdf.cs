@@ -108,13 +108,16 @@ namespace PdfFileType
 				page.Width = new XUnit(pageModel.Size.Width * d);
 				page.Height = new XUnit(pageModel.Size.Height * d);				
 				using (XGraphics graphics = XGraphics.FromPdfPage(page))
+				using (MemoryStream png = new MemoryStream())
 				{					
 					// The bitmap is stretched to the full page with no margins, since the margins
 					// are already inside the rendered image.
-					MemoryStream png = new MemoryStream();
 					img.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-					graphics.DrawImage(XImage.FromStream(png), new XRect(0, 0, page.Width.Point, page.Height.Point));
+					using (XImage image = XImage.FromStream(png))
+						graphics.DrawImage(image, new XRect(0, 0, page.Width.Point, page.Height.Point));
 				}
+				// The page's bitmap is written into the page by now, so it is let go before the next.
+				img.Dispose();
 			}
 
 			// EndExport closes the document, which writes it to the stream; if a page throws, this

@@ -36,52 +36,57 @@ namespace PdfFileType
 				string imgPath = string.Format("{0}\\{1}{2}", path, "image", ".jpg");
 				string filePath = string.Format("{0}\\{1}{2}", path, "image", ".pdf");
 				Directory.CreateDirectory(path);
-				// The source is copied into the temp folder so the converter reads a known path;
-				// File.Copy throws if the target already exists.
-				File.Copy(context.FileName, filePath);
-
-				/*ghostscript must not execute using the command line.
-				Because antialiasing doesn't work for command line. It will replace '=' by a '-', '≠' by '-'*/
-				new PdfToImage.PDFConvert()
+				try
 				{
-					OutputFormat = "jpeg",
-					OutputToMultipleFile = true,
-					JPEGQuality = 100,
-					ResolutionX = 200,
-					ResolutionY = 200,
-					FirstPageToConvert = -1,
-					LastPageToConvert = -1
-				}.Convert(filePath, imgPath);
+					// The source is copied into the temp folder so the converter reads a known path;
+					// File.Copy throws if the target already exists.
+					File.Copy(context.FileName, filePath);
 
-				//Step 94.9 + Plugin. Paper style disappear
-				if (GlobalProfile.Info.Version <= new Version("0.97.5575")) 
-				{
-					context.PageModel.Mode = PageModelViewMode.WidthPage;
-				}
-				
-				List<RegionBase> regions = new List<RegionBase>();
-				// The regions list stays empty; the PDF content is kept only as page backgrounds.
-				regionsLists.Add(new RegionsList(regions, RegionsListKind.Evaluated));
-
-				int i = 0;
-				// Directory.GetFiles gives no guaranteed order, yet the index i decides which page
-				// each image becomes.
-				foreach (var item in Directory.GetFiles(path, "*.jpg"))
-				{
-					using (FileStream fileStream = new FileStream(item, FileMode.Open, FileAccess.Read))
+					/*ghostscript must not execute using the command line.
+					Because antialiasing doesn't work for command line. It will replace '=' by a '-', '≠' by '-'*/
+					new PdfToImage.PDFConvert()
 					{
-						context.PagesOptions.SetBackground(
-							SessionsManager.Current.Specifics.StreamToBitmap(fileStream),
-							i++,
-							BackgroundImageSize.Normal, 
-							true
-							);
+						OutputFormat = "jpeg",
+						OutputToMultipleFile = true,
+						JPEGQuality = 100,
+						ResolutionX = 200,
+						ResolutionY = 200,
+						FirstPageToConvert = -1,
+						LastPageToConvert = -1
+					}.Convert(filePath, imgPath);
+
+					//Step 94.9 + Plugin. Paper style disappear
+					if (GlobalProfile.Info.Version <= new Version("0.97.5575")) 
+					{
+						context.PageModel.Mode = PageModelViewMode.WidthPage;
+					}
+				
+					List<RegionBase> regions = new List<RegionBase>();
+					// The regions list stays empty; the PDF content is kept only as page backgrounds.
+					regionsLists.Add(new RegionsList(regions, RegionsListKind.Evaluated));
+
+					int i = 0;
+					// Directory.GetFiles gives no guaranteed order, yet the index i decides which page
+					// each image becomes.
+					foreach (var item in Directory.GetFiles(path, "*.jpg"))
+					{
+						using (FileStream fileStream = new FileStream(item, FileMode.Open, FileAccess.Read))
+						{
+							context.PagesOptions.SetBackground(
+								SessionsManager.Current.Specifics.StreamToBitmap(fileStream),
+								i++,
+								BackgroundImageSize.Normal, 
+								true
+								);
+						}
 					}
 				}
-				
-				// The folder and its images are removed only after every bitmap has been read; if
-				// an earlier step throws, the folder stays.
-				Directory.Delete(path, true);
+				finally
+				{
+					// The folder and its images are removed once every bitmap has been read, or
+					// once a step has failed.
+					Directory.Delete(path, true);
+				}
 				return true;
 			}
 			return false;
