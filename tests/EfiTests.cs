@@ -31,6 +31,12 @@ namespace Tests
             plugin.Dispose();
             Assert.False(File.Exists(Plugin.LogFile));
             Assert.False(File.Exists(efi));
+
+            // A log that another writer holds is skipped, not fatal.
+            using (File.Open(Plugin.LogFile, FileMode.Create, FileAccess.Write, FileShare.None))
+                plugin.Initialize();
+            Assert.Empty(plugin.GetTermsHandled(SessionsManager.Current));
+            plugin.Dispose();
         }
 
         [StructLayout(LayoutKind.Sequential)]

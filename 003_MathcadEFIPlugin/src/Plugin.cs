@@ -91,12 +91,14 @@ namespace MathcadEFIPlugin
         // Checks whether writing to the given path is permitted
         private static bool CanWrite(string path)
         {
-            // A failed Demand throws a security exception. It is turned into false, so logging is
-            // skipped instead of breaking the caller.
+            // A failed Demand throws a security exception, and so does a file that is read-only
+            // or locked when it is opened for appending. Either is turned into false, so logging
+            // is skipped instead of breaking the caller.
             FileIOPermission permission = new FileIOPermission(FileIOPermissionAccess.Write, path);
             try
             {
                 permission.Demand();
+                using (File.Open(path, FileMode.Append, FileAccess.Write)) { }
                 return true;
             }
             catch
@@ -170,23 +172,30 @@ namespace MathcadEFIPlugin
 
                     int size = 2048;
                     byte[] data = new byte[2048];
-                    FileStream streamWriter = File.Create(entryName);
-
-                    while (true)
+                    using (FileStream streamWriter = File.Create(entryName))
                     {
-                        size = (int)ZipInputStreamType.InvokeMember("Read",
-                                                                    BindingFlags.Default | BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance,
-                                                                    null,
-                                                                    zipInputStream,
-                                                                    new object[] { data, 0, data.Length });
-                        // Write runs before the size check. A final read of zero bytes writes
-                        // nothing, so the order has no effect on the file's contents.
-                        streamWriter.Write(data, 0, size);
-                        if (size <= 0) break;
+                        while (true)
+                        {
+                            size = (int)ZipInputStreamType.InvokeMember("Read",
+                                                                        BindingFlags.Default | BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance,
+                                                                        null,
+                                                                        zipInputStream,
+                                                                        new object[] { data, 0, data.Length });
+                            // Write runs before the size check. A final read of zero bytes writes
+                            // nothing, so the order has no effect on the file's contents.
+                            streamWriter.Write(data, 0, size);
+                            if (size <= 0) break;
+                        }
+                        streamWriter.Close();
                     }
-                    streamWriter.Close();
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    // A part-written file would be skipped as existing from then on, so it is
+                    // removed to be extracted again next time.
+                    LogError("[Plugin.Unzip()] " + e.Message);
+                    if (isFile && File.Exists(entryName)) File.Delete(entryName);
+                }
             }
 
             ZipInputStreamType.InvokeMember("Close",
