@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using SMath.Controls;
@@ -198,24 +200,45 @@ namespace Tests
             Assert.False(region.DrawScale);
         }
 
-        [Fact]
-        public void DoubleClickOpensThePropertiesDialogWhoseWidthIsApplied()
+        /// <summary>Double-clicks the shape at (60, 60), types text into the dialog's text box of that index as a person would, and confirms.</summary>
+        void Properties(int box, string text)
         {
-            Insert("box", Box);
-            DropBox();
             EventHandler idle = null;
             idle = (sender, e) =>
             {
                 var form = Application.OpenForms.OfType<ShapeProperties>().FirstOrDefault();
                 if (form == null || !form.Visible) return;
                 Application.Idle -= idle;
-                form.Controls.OfType<TextBox>().ElementAt(2).Text = "60";
+                form.Controls.OfType<TextBox>().ElementAt(box).Text = text;
                 ((Button)form.AcceptButton).PerformClick();
             };
             Application.Idle += idle;
             region.OnMouseDown(new MouseEventOptions(MouseButtons.Left, 1, new Point(60, 60)));
             region.OnMouseUp(new MouseEventOptions(MouseButtons.Left, 1, new Point(60, 60)));
+        }
+
+        [Fact]
+        public void DoubleClickOpensThePropertiesDialogWhoseWidthIsApplied()
+        {
+            Insert("box", Box);
+            DropBox();
+            Properties(2, "60");
             Assert.Equal(60, Img()[0, 3]);
+        }
+
+        [Fact]
+        public void UnitlessParameterIsReadAsTypedWhereTheDecimalSymbolIsAComma()
+        {
+            Insert("box", "box:sys(mat(\"Box\";mat(0;0;40;0;40;40;0;40;0;0;5;2);1;40;mat(0;0;2;1);mat(\"k\";1;1;2);6;1);1;1)");
+            DropBox();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { Properties(4, "2.5"); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            var k = new MathRegion(SessionsManager.Current) { Terms = TermsConverter.ToTerms("el(img;9)=") };
+            sheet.Regions.Add(k);
+            sheet.Evaluate();
+            Assert.Equal("[2.5]", k.Result.ToString());
         }
 
         [Fact]

@@ -975,7 +975,7 @@ namespace SMath.Controls
                                     // only the position changes.
                                     if (yMode == SnapType.Start)
                                     {
-                                        heightSnap = CurrentShape.Bounds.Height + (yInit - rectPrimitive.Top);
+                                        heightSnap = CurrentShape.Bounds.Height + (yInit - rectPrimitive.Top) / Factor;
                                     }
                                     ySnap = rectPrimitive.Top;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.Start);
@@ -987,7 +987,7 @@ namespace SMath.Controls
                                     // edge.
                                     if (yMode == SnapType.End)
                                     {
-                                        heightSnap = CurrentShape.Bounds.Height + rectPrimitive.Bottom - (yInit + rectShape.Height);
+                                        heightSnap = CurrentShape.Bounds.Height + (rectPrimitive.Bottom - (yInit + rectShape.Height)) / Factor;
                                     }
                                     else
                                     {
@@ -999,7 +999,7 @@ namespace SMath.Controls
                                 {
                                     if (yMode == SnapType.Start)
                                     {
-                                        heightSnap = CurrentShape.Bounds.Height + (yInit - rectPrimitive.Bottom);
+                                        heightSnap = CurrentShape.Bounds.Height + (yInit - rectPrimitive.Bottom) / Factor;
                                     }
                                     ySnap = rectPrimitive.Bottom;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.Start);
@@ -1008,7 +1008,7 @@ namespace SMath.Controls
                                 {
                                     if (yMode == SnapType.End)
                                     {
-                                        heightSnap = CurrentShape.Bounds.Height + rectPrimitive.Top - (yInit + rectShape.Height);
+                                        heightSnap = CurrentShape.Bounds.Height + (rectPrimitive.Top - (yInit + rectShape.Height)) / Factor;
                                     }
                                     else
                                     {
@@ -1030,7 +1030,7 @@ namespace SMath.Controls
                                 {
                                     if (xMode == SnapType.Start)
                                     {
-                                        widthSnap = CurrentShape.Bounds.Width + (xInit - rectPrimitive.Left);
+                                        widthSnap = CurrentShape.Bounds.Width + (xInit - rectPrimitive.Left) / Factor;
                                     }
                                     xSnap = rectPrimitive.Left;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.Start);
@@ -1039,7 +1039,7 @@ namespace SMath.Controls
                                 {
                                     if (xMode == SnapType.End)
                                     {
-                                        widthSnap = CurrentShape.Bounds.Width + rectPrimitive.Right - (xInit + rectShape.Width);
+                                        widthSnap = CurrentShape.Bounds.Width + (rectPrimitive.Right - (xInit + rectShape.Width)) / Factor;
                                     }
                                     else
                                     {
@@ -1051,7 +1051,7 @@ namespace SMath.Controls
                                 {
                                     if (xMode == SnapType.Start)
                                     {
-                                        widthSnap = CurrentShape.Bounds.Width + (xInit - rectPrimitive.Right);
+                                        widthSnap = CurrentShape.Bounds.Width + (xInit - rectPrimitive.Right) / Factor;
                                     }
                                     xSnap = rectPrimitive.Right;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.Start);
@@ -1060,7 +1060,7 @@ namespace SMath.Controls
                                 {
                                     if (xMode == SnapType.End)
                                     {
-                                        widthSnap = CurrentShape.Bounds.Width + rectPrimitive.Left - (xInit + rectShape.Width);
+                                        widthSnap = CurrentShape.Bounds.Width + (rectPrimitive.Left - (xInit + rectShape.Width)) / Factor;
                                     }
                                     else
                                     {

@@ -115,9 +115,8 @@ namespace SMath.Controls
                             }
 
                             // The polyline is closed only when the first and last points are
-                            // equal. This test reads Points[0] and the last point without a null
-                            // check.
-                            var polyLine = new netDxf.Entities.Polyline(vertexes, ((figure.Points[0].X == figure.Points[figure.Points.Length - 1].X) && (figure.Points[0].Y == figure.Points[figure.Points.Length - 1].Y)));
+                            // equal; a gap at either end leaves it open.
+                            var polyLine = new netDxf.Entities.Polyline(vertexes, (figure.Points[0] != null) && (figure.Points[figure.Points.Length - 1] != null) && ((figure.Points[0].X == figure.Points[figure.Points.Length - 1].X) && (figure.Points[0].Y == figure.Points[figure.Points.Length - 1].Y)));
 
                             polyLine.Layer = layer;
                             polyLine.Thickness = figure.Pen.Width;

@@ -248,13 +248,15 @@ namespace SMath.Controls
                 if (figure.Brush != null)
                 {
                     // The fill is drawn before the outline, so the lines stay visible on top of
-                    // it.
-                    var points = new PointF[figure.Points.Length];
+                    // it. Null vertices are skipped, so the fill joins the points on either side
+                    // of each gap.
+                    var points = new List<PointF>();
 
                     for (var i = 0; i < figure.Points.Length; i++)
-                        points[i] = new PointF(rect.X + (float)figure.Points[i].X * rect.Width, rect.Y + (float)figure.Points[i].Y * rect.Height);
+                        if (figure.Points[i] != null)
+                            points.Add(new PointF(rect.X + (float)figure.Points[i].X * rect.Width, rect.Y + (float)figure.Points[i].Y * rect.Height));
 
-                    gr.FillPolyline(figure.Brush, points);
+                    gr.FillPolyline(figure.Brush, points.ToArray());
                 }
 
                 if ((figure.Points.Length == 1) && (figure.Points[0] is VertexText))
@@ -299,7 +301,7 @@ namespace SMath.Controls
                         gr.DrawImage(source, x, rect.Y + rect.Height / 2 - (int)textSize.Width / 2);
                     }
                     else
-                        gr.DrawString(text, font, new ColorBrush(((VertexText)figure.Points[0]).TextColor), x + rect.Width / 2 - (int)textSize.Width / 2, y);
+                        gr.DrawString(text, font, new ColorBrush(((VertexText)figure.Points[0]).TextColor), isThumb ? x : x + rect.Width / 2 - (int)textSize.Width / 2, y);
                 }
 
                 // A null vertex breaks the line, because segments that touch it are skipped.

@@ -133,8 +133,12 @@ namespace SMath.Controls {
 					}
 					this.cbb.SelectedIndex = indxSelected > -1 ? indxSelected : 0;
 					// The stored unit becomes the matched list entry, so later conversions start
-					// from a unit the box can show.
-					this.initTerms = this.possibleUnits[this.cbb.SelectedIndex];
+					// from a unit the box can show; with no match the shown value is converted
+					// into the first entry.
+					if (indxSelected > -1)
+						this.initTerms = this.possibleUnits[this.cbb.SelectedIndex];
+					else
+						this.cbb_SelectedIndexChanged(this.cbb, null);
 
 
 					this.cbb.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
@@ -276,7 +280,7 @@ namespace SMath.Controls {
 				terms.Add(new Term("*", TermType.Operator, 2));
 				if(!customParam)
 				{
-					terms.Add(new Term(DefaultScale.ToString(), TermType.Number));
+					terms.Add(new Term(MathMethods.LongNumber(DefaultScale), TermType.Number));
 					terms.Add(new Term("/", TermType.Operator, 2));
 				}
 				Store store = this.region.Parent.GetEvaluationContext().CreateStore();
@@ -299,14 +303,14 @@ namespace SMath.Controls {
 				// DefaultScale where CoordsToScale divides.
 				if(!customParam)
 				{
-					terms.Add(new Term(DefaultScale.ToString(), TermType.Number));
+					terms.Add(new Term(MathMethods.LongNumber(DefaultScale), TermType.Number));
 					terms.Add(new Term("*", TermType.Operator, 2));
 				}
 				Store store = this.region.Parent.GetEvaluationContext().CreateStore();
 				return (float)Decision.NumericCalculation(terms.ToArray(), ref store).obj.ToDouble();
 			}
 			else
-				return (float)Convert.ToDouble(value);
+				return (float)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 		}
 
 		protected override void Dispose(bool disposing)
