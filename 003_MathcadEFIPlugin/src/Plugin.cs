@@ -194,7 +194,7 @@ namespace MathcadEFIPlugin
                     // A part-written file would be skipped as existing from then on, so it is
                     // removed to be extracted again next time.
                     LogError("[Plugin.Unzip()] " + e.Message);
-                    if (isFile && File.Exists(entryName)) File.Delete(entryName);
+                    if (File.Exists(entryName)) File.Delete(entryName);
                 }
             }
 
