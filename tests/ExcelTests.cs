@@ -111,11 +111,12 @@ namespace Tests
         public void TextsBeforeAValueAndLabelsBesideOneStayTexts()
         {
             var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
-            var row = book.CreateSheet("Data").CreateRow(0);
+            var sheet = book.CreateSheet("Data");
+            var row = sheet.CreateRow(0);
             row.CreateCell(0).SetCellValue("Label");
             row.CreateCell(1).SetCellValue("Note");
             row.CreateCell(2).SetCellValue(5);
-            row = book.GetSheet("Data").CreateRow(1);
+            row = sheet.CreateRow(1);
             row.CreateCell(0).SetCellValue(7);
             row.CreateCell(1).SetCellValue("see below");
             var (opened, regions, _) = Open(Write(book, ".xlsx"), o => { o.cbUnits.Checked = o.cbDescriptions.Checked = true; o.AcceptButton.PerformClick(); });
