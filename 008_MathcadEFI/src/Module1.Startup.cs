@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using CrtImplementationDetails;
 
 /// <summary>
 /// The module's start-up state and entry points that the C++ runtime supplies; nothing in this
@@ -33,7 +34,7 @@ internal partial class Module1
 
 	internal static extern void bi();
 
-	internal unsafe static extern void bw(b.LanguageSupport* languageSupport);
+	internal unsafe static extern void bw(LanguageSupport* languageSupport);
 
 	internal static extern void ca();
 

@@ -5,6 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
+using CrtImplementationDetails;
 using SMath.Math.Numeric;
 
 internal partial class Module1
@@ -17,22 +18,22 @@ internal partial class Module1
 	internal static int Uninitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State Stage1State;
+	internal static Progress.State Stage1State;
 
 	[FixedAddressValueType]
 	internal static bool IsDefaultDomain;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State Stage2State;
+	internal static Progress.State Stage2State;
 
 	[FixedAddressValueType]
 	internal static int Initialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State Stage3State;
+	internal static Progress.State Stage3State;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State Stage4State;
+	internal static Progress.State Stage4State;
 
 	/// <summary>
 	/// This is the exit list for this app domain. Begin and end are stored encoded with
@@ -194,22 +195,22 @@ internal partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
 	{
-		throw new b.ModuleLoadException(errorMessage);
+		throw new ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
 	{
-		throw new b.ModuleLoadException(errorMessage, innerException);
+		throw new ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterModuleUninitializer(EventHandler handler)
 	{
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	[SecuritySafeCritical]
@@ -258,26 +259,26 @@ internal partial class Module1
 
 	internal static void ResetStage3State()
 	{
-		Stage3State = b.Progress.State.NotStarted;
+		Stage3State = Progress.State.NotStarted;
 	}
 
 	internal static void ResetStage2State()
 	{
-		Stage2State = b.Progress.State.NotStarted;
+		Stage2State = Progress.State.NotStarted;
 	}
 
 	internal static void ResetStage4State()
 	{
-		Stage4State = b.Progress.State.NotStarted;
+		Stage4State = Progress.State.NotStarted;
 	}
 
 	internal static void ResetStage1State()
 	{
-		Stage1State = b.Progress.State.NotStarted;
+		Stage1State = Progress.State.NotStarted;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* languageSupport)
+	internal unsafe static void InitializeDefaultDomain(LanguageSupport* languageSupport)
 	{
 		// The message is set before the step it describes, so a failure in that step leaves this
 		// text as the current message read by GetMessage.
@@ -287,7 +288,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void InitializeUninitializer(b.LanguageSupport* languageSupport)
+	internal unsafe static void InitializeUninitializer(LanguageSupport* languageSupport)
 	{
 		SetMessage((e*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
 		// DomainUnload is pushed onto the ModuleUninitializer stack, which invokes it on both
@@ -341,7 +342,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	internal unsafe static void Cleanup(b.LanguageSupport* languageSupport, Exception innerException)
+	internal unsafe static void Cleanup(LanguageSupport* languageSupport, Exception innerException)
 	{
 		try
 		{
@@ -368,14 +369,14 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* languageSupport)
+	internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
 	{
 		AllocateMessageHandle((e*)languageSupport);
 		return languageSupport;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void DestructLanguageSupport(b.LanguageSupport* languageSupport)
+	internal unsafe static void DestructLanguageSupport(LanguageSupport* languageSupport)
 	{
 		FreeMessageHandle((e*)languageSupport);
 	}
@@ -383,7 +384,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	internal unsafe static void Initialize(b.LanguageSupport* languageSupport)
+	internal unsafe static void Initialize(LanguageSupport* languageSupport)
 	{
 		// flag records whether ai was incremented, so Cleanup only undoes an increment that
 		// actually happened.
@@ -583,7 +584,7 @@ internal partial class Module1
 	internal static ModuleHandle GetThisModuleHandle()
 	{
 		// Any type defined in this module yields the same module handle.
-		Type typeFromHandle = typeof(b.ThisModule);
+		Type typeFromHandle = typeof(ThisModule);
 		return typeFromHandle.Module.ModuleHandle;
 	}
 

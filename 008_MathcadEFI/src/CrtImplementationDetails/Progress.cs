@@ -1,4 +1,4 @@
-namespace b;
+namespace CrtImplementationDetails;
 
 internal class Progress
 {

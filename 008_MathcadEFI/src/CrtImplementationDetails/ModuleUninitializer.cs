@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Security;
 using System.Threading;
 
-namespace b;
+namespace CrtImplementationDetails;
 
 /// <summary>
 /// Deriving from Stack makes the handlers run in reverse order of registration, with the last one
