@@ -10,19 +10,19 @@ internal partial class Module1
 {
 	internal static bool af;
 
-	internal static bool ag;
+	internal static bool UninitializationNeeded;
 
 	internal static bool ah;
 
-	internal static int ai;
+	internal static int AppDomainCount;
 
 	internal static bool al;
 
-	internal static uint ap;
+	internal static uint __exit_list_size;
 
-	internal unsafe static delegate*<void>* aq;
+	internal unsafe static delegate*<void>* __onexitbegin_m;
 
-	internal unsafe static delegate*<void>* ar;
+	internal unsafe static delegate*<void>* __onexitend_m;
 
 	internal static uint __native_dllmain_reason = uint.MaxValue;
 
@@ -32,17 +32,17 @@ internal partial class Module1
 
 	internal static extern bool bf();
 
-	internal static extern void bi();
+	internal static extern void RunDefaultDomainInitialization();
 
-	internal unsafe static extern void bw(LanguageSupport* languageSupport);
+	internal unsafe static extern void RunInitialization(LanguageSupport* languageSupport);
 
-	internal static extern void ca();
+	internal static extern void LastDomainUnload();
 
-	internal static extern void cm(object value);
+	internal static extern void StoreSharedObject(object value);
 
-	internal static extern object cn();
+	internal static extern object GetSharedObject();
 
-	internal static extern void co();
+	internal static extern void FreeSharedObject();
 
 	internal static extern void _exit_callback();
 
@@ -56,7 +56,7 @@ internal enum __enative_startup_state
 	__initialized
 }
 
-internal struct e
+internal struct MessageHandle
 {
 	private int message;
 }

@@ -74,37 +74,37 @@ internal partial class Module1
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern uint GetModuleFileNameW(HINSTANCE__* p0, char* p1, uint p2);
+	internal unsafe static extern uint GetModuleFileNameW(HINSTANCE__* module, char* fileName, uint size);
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern HINSTANCE__* LoadLibraryW(char* p0);
+	internal unsafe static extern HINSTANCE__* LoadLibraryW(char* fileName);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern uint strlen(sbyte* p0);
+	internal unsafe static extern uint strlen(sbyte* text);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern void* calloc(uint p0, uint p1);
+	internal unsafe static extern void* calloc(uint count, uint size);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern void free(void* p0);
+	internal unsafe static extern void free(void* block);
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern int FreeLibrary(HINSTANCE__* p0);
+	internal unsafe static extern int FreeLibrary(HINSTANCE__* module);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern void* memcpy(void* p0, void* p1, uint p2);
+	internal unsafe static extern void* memcpy(void* destination, void* source, uint count);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -113,7 +113,7 @@ internal partial class Module1
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal static extern void _amsg_exit(int p0);
+	internal static extern void _amsg_exit(int messageNumber);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -122,7 +122,7 @@ internal partial class Module1
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal static extern void Sleep(uint p0);
+	internal static extern void Sleep(uint milliseconds);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -132,7 +132,7 @@ internal partial class Module1
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
 	/// <summary>
 	/// Returns false for null as well as for any entry that is not a TDouble.
@@ -140,8 +140,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsDouble(BaseEntry entry)
 	{
-		bool result = entry as TDouble != null;
-		return result;
+		return entry is TDouble;
 	}
 
 	/// <summary>
@@ -150,20 +149,17 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void* CreateUserFunction(HINSTANCE__* hInst, tagFUNCTIONINFO* pFuncInfo)
 	{
-		void* result = MathcadEFI.CEFIManager.CreateUserFunction(hInst, pFuncInfo);
-		return result;
+		return MathcadEFI.CEFIManager.CreateUserFunction(hInst, pFuncInfo);
 	}
 
 	internal unsafe static int CreateUserErrorMessageTable(HINSTANCE__* hinstDLL, uint nErrorMessages, sbyte** ErrorMessageTable)
 	{
-		int result = (MathcadEFI.CEFIManager.CreateUserErrorMessageTable(hinstDLL, nErrorMessages, ErrorMessageTable) ? 1 : 0);
-		return result;
+		return MathcadEFI.CEFIManager.CreateUserErrorMessageTable(hinstDLL, nErrorMessages, ErrorMessageTable) ? 1 : 0;
 	}
 
 	internal unsafe static sbyte* MathcadAllocate(uint size)
 	{
-		sbyte* result = MathcadEFI.CEFIManager.MathcadAllocate(size);
-		return result;
+		return MathcadEFI.CEFIManager.MathcadAllocate(size);
 	}
 
 	internal unsafe static void MathcadFree(sbyte* address)
@@ -173,8 +169,7 @@ internal partial class Module1
 
 	internal static int isUserInterrupted()
 	{
-		int result = (MathcadEFI.CEFIManager.isUserInterrupted() ? 1 : 0);
-		return result;
+		return MathcadEFI.CEFIManager.isUserInterrupted() ? 1 : 0;
 	}
 
 	/// <summary>
@@ -195,7 +190,7 @@ internal partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new ModuleLoadExceptionHandlerException(ModuleLoadException.Nested, innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
@@ -218,8 +213,7 @@ internal partial class Module1
 	{
 		// Copies the native GUID field by field: a 4-byte value at offset 0, 2-byte values at
 		// offsets 4 and 6, then the eight bytes at offsets 8 through 15 in order.
-		Guid result = new Guid(*(uint*)guid, *(ushort*)((byte*)guid + 4), *(ushort*)((byte*)guid + 6), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
-		return result;
+		return new Guid(*(uint*)guid, *(ushort*)((byte*)guid + 4), *(ushort*)((byte*)guid + 6), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
 	}
 
 	[SecuritySafeCritical]
@@ -239,7 +233,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsUninitialization()
 	{
-		return ag;
+		return UninitializationNeeded;
 	}
 
 	internal static void ResetInitialized()
@@ -282,15 +276,15 @@ internal partial class Module1
 	{
 		// The message is set before the step it describes, so a failure in that step leaves this
 		// text as the current message read by GetMessage.
-		SetMessage((e*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		bi();
+		SetMessage((MessageHandle*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		RunDefaultDomainInitialization();
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void InitializeUninitializer(LanguageSupport* languageSupport)
 	{
-		SetMessage((e*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+		SetMessage((MessageHandle*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
 		// DomainUnload is pushed onto the ModuleUninitializer stack, which invokes it on both
 		// DomainUnload and ProcessExit.
 		RegisterModuleUninitializer(DomainUnload);
@@ -328,13 +322,13 @@ internal partial class Module1
 		// lets only the first call made while Initialized is set run the body.
 		if (Initialized != 0 && Interlocked.Exchange(ref Uninitialized, 1) == 0)
 		{
-			// ca runs only for the call that brings ai to zero, and only after the app exit
-			// callbacks.
-			bool isLast = Interlocked.Decrement(ref ai) == 0;
+			// LastDomainUnload runs only for the call that brings AppDomainCount to zero, and only
+			// after the app exit callbacks.
+			bool isLast = Interlocked.Decrement(ref AppDomainCount) == 0;
 			RunAppExitCallbacks();
 			if (isLast)
 			{
-				ca();
+				LastDomainUnload();
 			}
 		}
 	}
@@ -346,13 +340,13 @@ internal partial class Module1
 	{
 		try
 		{
-			// This is the same teardown as DomainUnload, used when loading fails after ai was
-			// incremented.
-			bool isLast = Interlocked.Decrement(ref ai) == 0;
+			// This is the same teardown as DomainUnload, used when loading fails after AppDomainCount
+			// was incremented.
+			bool isLast = Interlocked.Decrement(ref AppDomainCount) == 0;
 			RunAppExitCallbacks();
 			if (isLast)
 			{
-				ca();
+				LastDomainUnload();
 			}
 		}
 		catch (Exception nestedException)
@@ -371,14 +365,14 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
 	{
-		AllocateMessageHandle((e*)languageSupport);
+		AllocateMessageHandle((MessageHandle*)languageSupport);
 		return languageSupport;
 	}
 
 	[SecurityCritical]
 	internal unsafe static void DestructLanguageSupport(LanguageSupport* languageSupport)
 	{
-		FreeMessageHandle((e*)languageSupport);
+		FreeMessageHandle((MessageHandle*)languageSupport);
 	}
 
 	[DebuggerStepThrough]
@@ -386,86 +380,82 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void Initialize(LanguageSupport* languageSupport)
 	{
-		// flag records whether ai was incremented, so Cleanup only undoes an increment that
-		// actually happened.
-		bool flag = false;
+		// incremented records whether AppDomainCount was incremented, so Cleanup only undoes an
+		// increment that actually happened.
+		bool incremented = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetMessage((e*)languageSupport, "The C++ module failed to load.\n");
+			SetMessage((MessageHandle*)languageSupport, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			// The increment sits in a finally block because a thread abort cannot interrupt it
-			// there, so ai and flag always change together.
+			// there, so AppDomainCount and incremented always change together.
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref ai);
-				flag = true;
+				Interlocked.Increment(ref AppDomainCount);
+				incremented = true;
 			}
-			bw(languageSupport);
+			RunInitialization(languageSupport);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (incremented)
 			{
 				Cleanup(languageSupport, ex);
 			}
 			// Every failure is rethrown as ModuleLoadException with the message last passed to
 			// SetMessage. For example, it is "The C++ module failed to load.\n" if no later step
 			// set its own text.
-			ThrowModuleLoadException(GetMessage((e*)languageSupport), ex);
+			ThrowModuleLoadException(GetMessage((MessageHandle*)languageSupport), ex);
 		}
 		catch
 		{
-			if (flag)
+			if (incremented)
 			{
 				Cleanup(languageSupport, null);
 			}
-			ThrowModuleLoadException(GetMessage((e*)languageSupport), null);
+			ThrowModuleLoadException(GetMessage((MessageHandle*)languageSupport), null);
 		}
 	}
 
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static e* AllocateMessageHandle(e* languageSupport)
+	internal unsafe static MessageHandle* AllocateMessageHandle(MessageHandle* languageSupport)
 	{
 		// The handle starts with a null target, and its value is kept in the first int of the
 		// struct. SetMessage, GetMessage and FreeMessageHandle all read it from there, so this
 		// must run first.
-		IntPtr value = (IntPtr)GCHandle.Alloc(null);
-		*(int*)languageSupport = (int)value;
+		*(int*)languageSupport = (int)(IntPtr)GCHandle.Alloc(null);
 		return languageSupport;
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void FreeMessageHandle(e* languageSupport)
+	internal unsafe static void FreeMessageHandle(MessageHandle* languageSupport)
 	{
 		// The slot is zeroed after freeing. A later Set or Get then converts IntPtr.Zero and
 		// throws InvalidOperationException.
-		IntPtr value = new IntPtr(*(int*)languageSupport);
-		GCHandle handle = (GCHandle)value;
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)languageSupport);
 		handle.Free();
 		*(int*)languageSupport = 0;
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static e* SetMessage(e* languageSupport, string message)
+	internal unsafe static MessageHandle* SetMessage(MessageHandle* languageSupport, string message)
 	{
-		IntPtr value = new IntPtr(*(int*)languageSupport);
-		GCHandle handle = (GCHandle)value;
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)languageSupport);
 		handle.Target = message;
 		return languageSupport;
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static string GetMessage(e* languageSupport)
+	internal unsafe static string GetMessage(MessageHandle* languageSupport)
 	{
-		IntPtr value = new IntPtr(*(int*)languageSupport);
-		GCHandle handle = (GCHandle)value;
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)languageSupport);
 		// Returns null when no message has been set since the handle was allocated.
 		return (string)handle.Target;
 	}
@@ -477,8 +467,7 @@ internal partial class Module1
 		// Returns the boxed GCHandle, or null when no handle pointer is stored.
 		if (SharedObjectHandle != null)
 		{
-			IntPtr value = new IntPtr(SharedObjectHandle);
-			return (ValueType)GCHandle.FromIntPtr(value);
+			return GCHandle.FromIntPtr(new IntPtr(SharedObjectHandle));
 		}
 		return null;
 	}
@@ -488,7 +477,7 @@ internal partial class Module1
 	internal unsafe static void SetSharedObject(object value)
 	{
 		SharedObjectHandle = null;
-		cm(value);
+		StoreSharedObject(value);
 	}
 
 	[DebuggerStepThrough]
@@ -496,7 +485,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasSharedObject()
 	{
-		return cn() != null;
+		return GetSharedObject() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -517,11 +506,12 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static void ReleaseSharedObjectReference()
 	{
-		// co runs when the count drops to exactly 0, so each release must match one earlier add.
+		// FreeSharedObject runs when the count drops to exactly 0, so each release must match one
+		// earlier add.
 		SharedObjectRefCount--;
 		if (SharedObjectRefCount == 0)
 		{
-			co();
+			FreeSharedObject();
 		}
 	}
 
@@ -546,34 +536,29 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
-		int num = 0;
 		// Returns 1 only when the shared object was acquired. Otherwise it returns 0 and leaves
-		// aq, ar and ap untouched.
-		if (AcquireSharedObject() == flag)
+		// __onexitbegin_m, __onexitend_m and __exit_list_size untouched.
+		if (AcquireSharedObject())
 		{
-			// The 128 bytes hold the 32 entries recorded in ap at 4 bytes each. Begin and end
-			// start equal, so the list starts empty.
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			aq = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			ar = aq;
-			ap = 32u;
-			num = 1;
+			// The 128 bytes hold the 32 entries recorded in __exit_list_size at 4 bytes each.
+			// Begin and end start equal, so the list starts empty.
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
+			return 1;
 		}
-		return num;
+		return 0;
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
 		// Unlike _initatexit_m, this returns 1 even when acquisition fails, leaving the exit list
 		// pointers as they were.
-		if (AcquireSharedObject() == flag)
+		if (AcquireSharedObject())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -584,8 +569,7 @@ internal partial class Module1
 	internal static ModuleHandle GetThisModuleHandle()
 	{
 		// Any type defined in this module yields the same module handle.
-		Type typeFromHandle = typeof(ThisModule);
-		return typeFromHandle.Module.ModuleHandle;
+		return typeof(ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
@@ -594,7 +578,6 @@ internal partial class Module1
 	{
 		// methodToken carries a metadata token, not an address. Only its low 32 bits are used, and
 		// it is resolved within this module.
-		IntPtr functionPointer = GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
-		return (delegate*<void*>)functionPointer.ToPointer();
+		return (delegate*<void*>)GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
 	}
 }

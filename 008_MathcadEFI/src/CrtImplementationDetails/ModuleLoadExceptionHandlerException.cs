@@ -40,9 +40,9 @@ internal class ModuleLoadExceptionHandlerException : ModuleLoadException
 	{
 		// A null inner exception, nested exception or message becomes an empty string. The format
 		// therefore always receives type, message, primary and nested exception text.
-		string arg = ((InnerException == null) ? string.Empty : InnerException.ToString());
-		string arg2 = ((NestedException == null) ? string.Empty : NestedException.ToString());
-		return string.Format(formatString, GetType(), (Message == null) ? string.Empty : Message, arg, arg2);
+		string innerText = (InnerException == null) ? string.Empty : InnerException.ToString();
+		string nestedText = (NestedException == null) ? string.Empty : NestedException.ToString();
+		return string.Format(formatString, GetType(), (Message == null) ? string.Empty : Message, innerText, nestedText);
 	}
 
 	[SecurityCritical]

@@ -29,8 +29,7 @@ public partial class CEFIManager : IDisposable
 	{
 		get
 		{
-			string localPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-			return localPath;
+			return new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
 		}
 	}
 
@@ -91,8 +90,7 @@ public partial class CEFIManager : IDisposable
 	{
 		// calloc zero-fills the block and returns null on failure. Blocks must be released with
 		// MathcadFree so the same C runtime frees them.
-		sbyte* result = (sbyte*)Module1.calloc(1u, size);
-		return result;
+		return (sbyte*)Module1.calloc(1u, size);
 	}
 
 	public unsafe static void MathcadFree(sbyte* address)
@@ -107,8 +105,7 @@ public partial class CEFIManager : IDisposable
 	public static bool isUserInterrupted()
 	{
 		// Always returns false, so the native wrapper always reports 0.
-		bool result = false;
-		return result;
+		return false;
 	}
 
 	[HandleProcessCorruptedStateExceptions]

@@ -17,9 +17,9 @@ public class ErrorMessageTableInfo
 		this.hInstance = hInstance;
 		Count = nErrorMessages;
 		ErrorMessage = new string[nErrorMessages];
-		for (uint num = 0u; num < nErrorMessages; num++)
+		for (uint i = 0u; i < nErrorMessages; i++)
 		{
-			ErrorMessage[num] = new string(ErrorMessageTable[num]);
+			ErrorMessage[i] = new string(ErrorMessageTable[i]);
 		}
 	}
 }

@@ -31,9 +31,9 @@ public partial class FunctionInfo
 		nArgs = pFuncInfo->nArgs;
 		// There is room for 10 argument types, and entries past nArgs stay 0.
 		argType = new uint[10];
-		for (uint num = 0u; num < nArgs; num++)
+		for (uint i = 0u; i < nArgs; i++)
 		{
-			argType[num] = (uint)pFuncInfo->argTypes[num];
+			argType[i] = (uint)pFuncInfo->argTypes[i];
 		}
 	}
 }
