@@ -11,19 +11,19 @@ namespace CheckBoxPlugin
 	/// </summary>
 	internal class CheckBoxCanvas : RegionEvaluable
 	{
-		private bool flag;
+		private bool isChecked;
 		internal bool Checked {
 			get
 			{
-				return this.flag;
+				return this.isChecked;
 			}
 			set
 			{
 				// Only a real change records a history step, so setting the same value twice adds
 				// no undo entry.
-				if (this.flag != value)
+				if (this.isChecked != value)
 				{
-					this.flag = value;
+					this.isChecked = value;
 					CreateHistoryStep("");
 				}
 			}

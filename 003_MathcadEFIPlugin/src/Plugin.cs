@@ -365,7 +365,7 @@ namespace MathcadEFIPlugin
                 // NumericEvaluation: index into the function list, the term, the arguments, then
                 // the result. The index i only matches if _functions is still the list taken from
                 // TermInfoFuncN, in the same order.
-                Object[] args2 = new Object[] { i, value, args, result };
+                Object[] invokeArgs = new Object[] { i, value, args, result };
                 bool invokeResult = false;
                 try
                 {
@@ -373,12 +373,12 @@ namespace MathcadEFIPlugin
                                                                    BindingFlags.Default | BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Static,
                                                                    null,
                                                                    null,
-                                                                   args2);
+                                                                   invokeArgs);
 
                     // InvokeMember writes ref and out arguments back into the array it was given,
                     // so the result computed by the library is read from slot 3 and not from the
                     // local variable.
-                    result = (TNumber)args2[3];
+                    result = (TNumber)invokeArgs[3];
                 }
                 catch (Exception e)
                 {
