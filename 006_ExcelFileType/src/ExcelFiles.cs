@@ -186,7 +186,7 @@ namespace ExcelFileType
                                 // so that Excel-style powers parse, and "barg" is read as bar.
                                 if (tryToDefineUnits && (r >= 0 && c > 0) && (m[r, c - 1] != null) && IsUnits(cell, context.SessionProfile))
                                 {
-                                    Term[] s = TermsConverter.ToTerms(cell.StringCellValue.Replace(" ", "").Replace("**", "^").Replace("barg", "bar"));
+                                    Term[] s = UnitsTerms(cell);
                                     int h2 = GlobalProfile.SnapToGrid(m[r, c - 1].Size.Height);
                                     // An evaluation region ends with "=": the units are attached
                                     // as display units and an "@" operator is appended.
@@ -465,13 +465,22 @@ namespace ExcelFileType
             try
             {
                 SMath.Math.Store store = new SMath.Math.Store(new SMath.Math.EvaluationContext(sessionProfile));
-                SMath.Math.Computation.NumericCalculation(TermsConverter.ToTerms(cell.StringCellValue.Replace(" ", "").Replace("**", "^").Replace("barg", "bar")), ref store);
+                SMath.Math.Computation.NumericCalculation(UnitsTerms(cell), ref store);
                 return true;
             }
             catch
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The text cell read as a unit expression, with spaces taken out, "**" as "^" and "barg"
+        /// as bar.
+        /// </summary>
+        Term[] UnitsTerms(ICell cell)
+        {
+            return TermsConverter.ToTerms(cell.StringCellValue.Replace(" ", "").Replace("**", "^").Replace("barg", "bar"));
         }
 
         /// <summary>
